@@ -1,0 +1,11 @@
+namespace ZENLELIO.MTB.MicControl
+{
+    public class MTBCtrlElectronicModuleDeviceREO : MTBCtrlDeviceREO
+    {
+        public MTBCtrlElectronicModuleDeviceREO(MTBCtrlRoot root)
+            : base(root)
+        {
+
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace ZENLELIO.MTB.MicControl
+{
+    public class MTBCtrlFocusDeviceREO : MTBCtrlDeviceREO
+    {
+        public MTBCtrlFocusDeviceREO(MTBCtrlRoot root)
+            : base(root)
+        {
+
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace ZENLELIO.MTB.MicControl
+{
+    public class MTBCtrlOpticsDeviceREO : MTBCtrlDeviceREO
+    {
+        public MTBCtrlOpticsDeviceREO(MTBCtrlRoot root)
+            : base(root)
+        {
+
+        }
+    }
+}

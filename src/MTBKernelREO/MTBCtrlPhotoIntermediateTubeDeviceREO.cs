@@ -1,0 +1,11 @@
+namespace ZENLELIO.MTB.MicControl
+{
+    public class MTBCtrlPhotoIntermediateTubeDeviceREO : MTBCtrlDeviceREO
+    {
+        public MTBCtrlPhotoIntermediateTubeDeviceREO(MTBCtrlRoot root)
+            : base(root)
+        {
+
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace ZENLELIO.MTB.MicControl
+{
+	public class MTBCtrlObservationZoomCoupledREO : MTBCtrlObservationZoomREO, ZENLELIO.MTB.Api.IMTBCoupledZoomZoom
+	{
+		public MTBCtrlObservationZoomCoupledREO(MTBCtrlDevice device)
+			: base(device)
+		{
+		}
+	}
+}
