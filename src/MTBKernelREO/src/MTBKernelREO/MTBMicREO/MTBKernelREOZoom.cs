@@ -261,7 +261,7 @@ namespace ZENLELIO.MTB.MicControl
 			if (!m_BaseREOComponent.StartMonitoring(clientID))
 				return false;
 
-			int position = base.ReadPosition();
+			int position = ReadPosition();
 			UpdatePosition(position);
 			m_SettledPosition = position;
 
