@@ -30,6 +30,8 @@ class Program
             return "coupling " + ((MTBCtrlCan29CoupledZoom)component).ZoomCoupling;
         if (component is MTBCtrlLamp)
             return "position " + component.ReadPosition() + ", " + ((MTBCtrlLamp)component).OnOff;
-        return "position " + component.ReadPosition();
+        if (component is MTBCtrlChanger || component is MTBCtrlContinual)
+            return "position " + component.ReadPosition();
+        return "";
     }
 }

@@ -32,7 +32,7 @@ namespace ZENLELIO.MTB.MicControl
         protected MTBCtrlDevice m_Device;
         protected MTBMotorization m_Motorization = MTBMotorization.On;
         protected MTBCmdAccessibilities m_Accessibility = MTBCmdAccessibilities.Global | MTBCmdAccessibilities.Local;
-        protected int m_Position;
+        protected int m_Position = -1;
         protected int m_TargetPosition = int.MinValue;
         protected int m_SyncTimeout = 10000;
         protected ManualResetEvent m_SettledEvent = new ManualResetEvent(true);
