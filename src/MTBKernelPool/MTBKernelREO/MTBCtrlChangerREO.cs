@@ -60,6 +60,10 @@ namespace ZENLELIO.MTB.MicControl
                             }
                             break;
 
+                        case 0x0A:      // running state: the status word
+                            m_BaseREOComponent.ProcessStatus(data[0], true);
+                            break;
+
                         default:
                             break;
                     }
