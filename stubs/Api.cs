@@ -20,8 +20,8 @@ namespace ZENLELIO.MTB.Api
     [Flags]
     public enum MTBCmdSetModes
     {
-        NonSynchronous = 0, ASYNC = 0, NoWait = 0, MTBCmdSetAsynchron = 0, PollEvent = 0, BoolCmdAsync = 0,
-        Synchronous = 1, SYNC = 1, MTBCmdSetSynchron = 1,
+        NonSynchronous = 0, ASYNC = 0, NoWait = 0, MTBCmdSetAsynchron = 0, BoolCmdAsync = 0,
+        Synchronous = 1, SYNC = 1, MTBCmdSetSynchron = 1, PollEvent = 1,
         Relative = 2
     }
 

@@ -9,15 +9,11 @@ namespace ZENLELIO.MTB.COMStructs
     {
         public int MinADValue;
         public int MaxADValue;
-        public double MinValue;
-        public double MaxValue;
 
         public void SetScale(int minADValue, int maxADValue, double minValue, double maxValue, bool inverted)
         {
             MinADValue = minADValue;
             MaxADValue = maxADValue;
-            MinValue = minValue;
-            MaxValue = maxValue;
         }
     }
 

@@ -93,11 +93,9 @@ namespace ZENLELIO.MTB.MicControl
             return SetPositionCmd(position, mode, timeout);
         }
 
-        /// <summary>starts a move: busy and not settled until the changer reports it has settled</summary>
+        /// <summary>the checks are the changer's own; a move it accepts is OnTargetPositionChanged</summary>
         protected virtual bool SetPositionCmd(int position, MTBCmdSetModes mode, int timeout)
         {
-            m_SettledEvent.Reset();
-            IsBusyState = BusyState.Busy;
             return true;
         }
 

@@ -116,11 +116,6 @@ namespace ZENLELIO.MTB.MicControl
             m_LockingClient = clientID;
         }
 
-        public void Unlock()
-        {
-            m_LockingClient = null;
-        }
-
         protected void TraceConfigChanged(string what, string oldValue, string newValue)
         {
             Trace.WriteLine(m_ID + ": " + what + " " + oldValue + " -> " + newValue);
@@ -193,8 +188,11 @@ namespace ZENLELIO.MTB.MicControl
                 Settled(position);
         }
 
+        /// <summary>a move was accepted: busy and not settled until the component reports it has settled</summary>
         protected void OnTargetPositionChanged(int position)
         {
+            m_SettledEvent.Reset();
+            IsBusyState = BusyState.Busy;
             if (TargetPositionChanged != null)
                 TargetPositionChanged(position);
         }

@@ -44,11 +44,9 @@ namespace ZENLELIO.MTB.MicControl
             m_MaxPositionADValue = XmlAttr.Int(node, "MaxPosition", 0);
         }
 
-        /// <summary>starts a move: busy and not settled until the component reports it has settled</summary>
+        /// <summary>the checks are the component's own; a move it accepts is OnTargetPositionChanged</summary>
         public virtual bool SetPositionCmd(int position, MTBCmdSetModes mode, int timeout)
         {
-            m_SettledEvent.Reset();
-            IsBusyState = BusyState.Busy;
             return true;
         }
 
@@ -258,6 +256,16 @@ namespace ZENLELIO.MTB.MicControl
         public int MeasurementOrigin
         {
             get { return ReadMeasurementOrigin(); }
+        }
+
+        /// <summary>keeps the speed that the axis accepted</summary>
+        public bool SetContinualSpeed(int speed)
+        {
+            if (!SetContinualSpeedCmd(speed))
+                return false;
+            m_ContinualSpeed = speed;
+            OnContinualSpeedChanged(speed);
+            return true;
         }
 
         public virtual int ReadContinualSpeed()

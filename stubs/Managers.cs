@@ -17,6 +17,19 @@ namespace ZENLELIO.MTB.MicControl
         {
         }
 
+        /// <summary>busy while a zoom on its device is busy</summary>
+        public override BusyState IsBusyState
+        {
+            get
+            {
+                foreach (MTBCtrlComponent component in m_Device.Components)
+                    if (component is MTBCtrlZoom && component.IsBusy)
+                        return BusyState.Busy;
+                return BusyState.Idle;
+            }
+            set { }
+        }
+
         public MTBOnOff ZoomCoupling
         {
             get { return ReadZoomCoupling(); }

@@ -170,8 +170,8 @@ namespace ZENLELIO.MTB.MicControl
     public class MTBCtrlDevice : IDisposable
     {
         private readonly MTBCtrlRoot m_Root;
-        private string m_ID;
         private double m_ApplicationVersion;
+        protected short m_CanNodeAddress;
 
         /// <summary>components by ID</summary>
         protected Hashtable m_Components = new Hashtable();
@@ -184,11 +184,6 @@ namespace ZENLELIO.MTB.MicControl
         public MTBCtrlRoot Root
         {
             get { return m_Root; }
-        }
-
-        public string ID
-        {
-            get { return m_ID; }
         }
 
         /// <summary>the devices run on the bus stand-in, never in simulation</summary>
@@ -207,9 +202,19 @@ namespace ZENLELIO.MTB.MicControl
             get { return m_ApplicationVersion; }
         }
 
+        /// <summary>the address of the device's CAN node</summary>
+        public short CanNodeAddress
+        {
+            get { return m_CanNodeAddress; }
+        }
+
+        internal ICollection Components
+        {
+            get { return m_Components.Values; }
+        }
+
         public virtual void InitFromXML(XmlNode node)
         {
-            m_ID = XmlAttr.Str(node, "ID", "");
             m_ApplicationVersion = XmlAttr.Dbl(node, "ApplicationVersion", 0);
         }
 
@@ -244,7 +249,6 @@ namespace ZENLELIO.MTB.MicControl
     public class MTBCtrlCanPortDevice : MTBCtrlDevice
     {
         protected IPort m_CanPort;
-        protected short m_CanNodeAddress;
         protected short m_CanProcID;
 
         public MTBCtrlCanPortDevice(MTBCtrlRoot root)
@@ -257,11 +261,6 @@ namespace ZENLELIO.MTB.MicControl
         public IPort CanPort
         {
             get { return m_CanPort; }
-        }
-
-        public short CanNodeAddress
-        {
-            get { return m_CanNodeAddress; }
         }
 
         public short CanProcID

@@ -20,7 +20,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                 if (value is byte || value is bool)
                     data.Add(Convert.ToByte(value));
-                else if (value is short || value is ushort)
+                else if (value is short)
                     data.AddRange(Bytes(Convert.ToInt64(value), 2));
                 else if (value is int || value is uint)
                     data.AddRange(Bytes(Convert.ToInt64(value), 4));

@@ -114,7 +114,7 @@ namespace ZENLELIO.MTB.MicControl
             }
             // irrelevant answers are received as well on the CAN bus, so filter the relevant ones out
             if (msgType != CZCom_MessageType.CZCom_MsgType_INF ||
-                sourceAddr != ((MTBCtrlCanPortDevice)m_Device).CanNodeAddress ||
+                sourceAddr != m_Device.CanNodeAddress ||
                 cmdNr != m_BaseREOComponent.CmdNr)
             {
                 return;
