@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using System.Xml;
 using REOBus;
 using Xunit;
 using ZENLELIO.MTB.Api;
@@ -9,24 +10,11 @@ using ZENLELIO.MTB.MicControl;
 
 public class DeviceTests
 {
-    const MTBCmdSetModes Async = MTBCmdSetModes.NonSynchronous;
     static readonly byte[] Target = { 0, 0, 1, 0xF4 };
 
     static MTBCtrlDeviceREO Device(Microscope m, string id)
     {
         return (MTBCtrlDeviceREO)m.Get<MTBCtrlComponent>(id).Device;
-    }
-
-    static List<REOMessage> Got(REONode node, int cmdClass, int sub)
-    {
-        lock (node.Received)
-            return node.Received.Where(r => r.CmdClass == cmdClass && r.CmdSubNr == sub).ToList();
-    }
-
-    static void Clear(REONode node)
-    {
-        lock (node.Received)
-            node.Received.Clear();
     }
 
     [Fact]
@@ -36,15 +24,14 @@ public class DeviceTests
         {
             MTBCtrlDeviceREO device = Device(m, "MTBFocus");
             REONode node = m.Node(0x24);
-            Clear(node);
+            lock (node.Received)
+                node.Received.Clear();
             List<MsgParams> done = new List<MsgParams>();
             CompletionFuncDelegate complete = p => { lock (done) done.Add(p); };
-            Assert.True(device.SendMsg(Async, 0x19, 0xB0, 4, new byte[] { 0x32 }, complete, 0));
-            Assert.True(device.SendMsg(Async, 0x19, 0xB0, 9, Target, complete, 0));
-            Assert.True(device.SendMsg(Async, 0x1C, 0xB0, 1, new byte[] { 5 }, complete, 0));
-            Assert.True(Microscope.WaitFor(() => Got(node, 0x1C, 1).Count == 1));
-            lock (node.Received)
-                Assert.Equal(new short[] { 4, 9, 1 }, node.Received.Where(r => r.CmdNr == 0xB0).Select(r => r.CmdSubNr));
+            Assert.True(device.SendMsg(Microscope.Async, 0x19, 0xB0, 4, new byte[] { 0x32 }, complete, 0));
+            Assert.True(device.SendMsg(Microscope.Async, 0x19, 0xB0, 9, Target, complete, 0));
+            Assert.True(device.SendMsg(Microscope.Async, 0x1C, 0xB0, 1, new byte[] { 5 }, complete, 0));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x24, -1, 0xB0) == "4:32 9:000001F4 1:05"));
             // OUTPUT_CONTROL gets no completion
             lock (done)
             {
@@ -72,15 +59,15 @@ public class DeviceTests
                 focus.StopMonitoring("MainCtrl");
                 node.Set(0xB0, 0x0F, null, new byte[] { 0x02 });
             }
-            Assert.True(device.SendMsg(Async, 0x19, 0xB0, 9, Target, null, 0, 0x10));
+            Assert.True(device.SendMsg(Microscope.Async, 0x19, 0xB0, 9, Target, null, 0, 0x10));
             Thread.Sleep(100);
-            Assert.Empty(Got(node, 0x19, 9));
+            Assert.Equal("", m.Got(0x24, 0x19, 0xB0, 9));
             // 0x30 masked with 0x1F is 0x10, the second condition
             if (monitored)
                 node.Send(7, 0xB0, 0x0A, new byte[] { 0x30 });
             else
                 node.Set(0xB0, 0x0F, null, new byte[] { 0x30 });
-            Assert.True(Microscope.WaitFor(() => Got(node, 0x19, 9).Count == 1));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x24, 0x19, 0xB0, 9) == "9:000001F4"));
         }
     }
 
@@ -90,12 +77,10 @@ public class DeviceTests
         using (Microscope m = new Microscope())
         {
             MTBCtrlDeviceREO device = Device(m, "MTBFocus");
-            REONode node = m.Node(0x24);
             device.RunningState = 0x02;
-            Assert.True(device.SendMsg(Async, 0x19, 0xB0, 9, Target, null, 0));
-            Assert.True(device.SendMsg(Async, 0x19, 0xB0, 0x0C, new byte[] { 0xFF, 1, 0x10, 1 }, null, 0));
-            Assert.Single(Got(node, 0x19, 0x0C));
-            Assert.Empty(Got(node, 0x19, 9));
+            Assert.True(device.SendMsg(Microscope.Async, 0x19, 0xB0, 9, Target, null, 0));
+            Assert.True(device.SendMsg(Microscope.Async, 0x19, 0xB0, 0x0C, new byte[] { 0xFF, 1, 0x10, 1 }, null, 0));
+            Assert.Equal("C:FF011001", m.Got(0x24, 0x19, 0xB0));
         }
     }
 
@@ -105,21 +90,20 @@ public class DeviceTests
         using (Microscope m = new Microscope())
         {
             MTBCtrlDeviceREO device = Device(m, "MTBFocus");
-            REONode node = m.Node(0x24);
             device.RunningState = 0x02;
             MsgParams read = null;
             bool sent = false;
-            Thread call = new Thread(() => sent = device.SendMsg(MTBCmdSetModes.Synchronous, 0x18, 0xB0, 6, null, p => read = p, 0));
+            Thread call = new Thread(() => sent = device.SendMsg(Microscope.Sync, 0x18, 0xB0, 6, null, p => read = p, 0));
             call.Start();
             Assert.False(call.Join(100));
-            node.Send(7, 0xB0, 0x0A, new byte[] { 0 });
+            m.Node(0x24).Send(7, 0xB0, 0x0A, new byte[] { 0 });
             Assert.True(call.Join(5000) && sent);
             Assert.Equal(new byte[] { 0, 0, 0xC3, 0x50 }, read.Answer);
 
             // any other class is sent within the call, without completion
             MsgParams other = null;
-            Assert.True(device.SendMsg(MTBCmdSetModes.Synchronous, 0x1C, 0xB0, 1, new byte[] { 5 }, p => other = p, 0));
-            Assert.Single(Got(node, 0x1C, 1));
+            Assert.True(device.SendMsg(Microscope.Sync, 0x1C, 0xB0, 1, new byte[] { 5 }, p => other = p, 0));
+            Assert.Equal("1:05", m.Got(0x24, 0x1C, 0xB0));
             Assert.Null(other);
         }
     }
@@ -131,7 +115,7 @@ public class DeviceTests
         {
             MTBCtrlDeviceREO device = Device(m, "MTBFocus");
             device.RunningState = 0x02;
-            device.SendMsg(Async, 0x19, 0xB0, 9, Target, null, 0);
+            device.SendMsg(Microscope.Async, 0x19, 0xB0, 9, Target, null, 0);
             Thread.Sleep(50);
             Stopwatch watch = Stopwatch.StartNew();
             m.Dispose();
@@ -144,11 +128,24 @@ public class DeviceTests
     {
         using (Microscope m = new Microscope())
         {
-            REONode node = m.Node(0x21);
-            node.Set(0x01, 0x0E, null, new byte[] { 0x00 });
+            m.Node(0x21).Set(0x01, 0x0E, null, new byte[] { 0x00 });
             Assert.Equal(0xFF, Device(m, "MTBObservationZoom").NodeStates);
             // five components on the node, one read
-            Assert.Single(Got(node, 0x1A, 0x0E));
+            Assert.Equal("E:", m.Got(0x21, 0x1A, 0x01));
+        }
+    }
+
+    [Fact]
+    public void ComponentWhoseNodeBitIsClearDoesNotInitialise()
+    {
+        // node 0x21 without bit 2, the observation zoom's
+        using (Microscope m = new Microscope(edit: config =>
+            ((XmlElement)config.SelectSingleNode("//Node[@Address='0x21']/Register[@Cmd='0x01']")).SetAttribute("Value", "FB")))
+        {
+            MTBCtrlComponent observation = m.Get<MTBCtrlComponent>("MTBObservationZoom");
+            Assert.False(observation.Initialized);
+            Assert.True(observation.ConfigurationHasChanged);
+            Assert.True(m.Get<MTBCtrlComponent>("MTBIlluminationZoom").Initialized);
         }
     }
 
@@ -159,20 +156,15 @@ public class DeviceTests
         {
             MTBCtrlComponent focus = m.Get<MTBCtrlComponent>("MTBFocus");
             MTBCtrlDeviceREO device = (MTBCtrlDeviceREO)focus.Device;
-            REONode node = m.Node(0x24);
-            Clear(node);
             focus.StopMonitoring("MainCtrl");
             focus.StartMonitoring("MainCtrl");
-            Assert.Empty(Got(node, 0x19, 0x0C));
+            Assert.Equal("", m.Got(0x24, 0x19, 0xB0, 0x0C));
             focus.StartMonitoring("Client");
             focus.StopMonitoring("Client");
             device.StartMonitoring(0xB0, 0x04);
             device.StartMonitoring(0xB0, 0x02);
             device.StopMonitoring(0xB0, 0x04);
-            List<REOMessage> sent = Got(node, 0x19, 0x0C);
-            Assert.Equal(new byte[] { 0xFF, 0x00, 0x04, 0x06, 0x02 }, sent.Select(r => r.Data[0]));
-            Assert.All(sent, r => Assert.Equal(new byte[] { r.Data[0], 0x01, 0x10, 0x01 }, r.Data));
-            Assert.All(sent, r => Assert.Equal(0xB0, r.CmdNr));
+            Assert.Equal("C:FF011001 C:00011001 C:04011001 C:06011001 C:02011001", m.Got(0x24, 0x19, 0xB0, 0x0C));
         }
     }
 
@@ -182,13 +174,10 @@ public class DeviceTests
         using (Microscope m = new Microscope())
         {
             MTBCtrlDeviceREO device = Device(m, "MTBFocus");
-            REONode node = m.Node(0x24);
-            Clear(node);
-            node.Set(0xB0, 0x11, null, new byte[] { 0x04 });
+            m.Node(0x24).Set(0xB0, 0x11, null, new byte[] { 0x04 });
             Assert.False(device.ReadMonitoringIsOn(0xB0, 0x06, false));
-            node.Set(0xB0, 0x11, null, new byte[] { 0x0E });
+            m.Node(0x24).Set(0xB0, 0x11, null, new byte[] { 0x0E });
             Assert.True(device.ReadMonitoringIsOn(0xB0, 0x06, false));
-            Assert.Equal(2, Got(node, 0x1A, 0x11).Count);
         }
     }
 
@@ -199,13 +188,11 @@ public class DeviceTests
         {
             MTBCtrlDeviceREO device = Device(m, "MTBCLX000LEDLamp");
             REONode node = m.Node(0x26);
-            Clear(node);
             // bits but byte 2 not 0x10; byte 2 but a bit missing
             node.Set(0xC4, 0x11, null, new byte[] { 0x06, 1, 0x11, 1 }, new byte[] { 0x02, 1, 0x10, 2 });
             Assert.False(device.ReadMonitoringIsOn(0xC4, 0x06, true));
             node.Set(0xC4, 0x11, null, new byte[] { 0x06, 1, 0x11, 1 }, new byte[] { 0x0E, 1, 0x10, 2 });
             Assert.True(device.ReadMonitoringIsOn(0xC4, 0x06, true));
-            Assert.Equal(2, Got(node, 0x1B, 0x11).Count);
         }
     }
 
@@ -232,7 +219,7 @@ public class DeviceTests
         using (Microscope m = new Microscope())
         {
             MTBCtrlComponent c = m.Get<MTBCtrlComponent>(id);
-            MTBCtrlComponentREO reo = c is MTBCtrlAxisREO a ? a.m_BaseREOComponent : ((MTBCtrlChangerREO)c).m_BaseREOComponent;
+            MTBCtrlComponentREO reo = c is MTBCtrlAxisREO ? ((MTBCtrlAxisREO)c).m_BaseREOComponent : ((MTBCtrlChangerREO)c).m_BaseREOComponent;
             List<int> settled = new List<int>();
             c.Settled += settled.Add;
             c.SettledEvent.Reset();

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,24 +7,17 @@ using REOBus;
 using Xunit;
 using ZENLELIO.MTB.Api;
 using ZENLELIO.MTB.MicControl;
-using static ZENLELIO.MTB.Api.MTBCalibrationModes;
-using static ZENLELIO.MTB.Api.MTBCmdSetModes;
 
 public class FocusTests
 {
-    const string V2 = "REOMicroscopeSyCop3.xml";
-
-    static MTBCtrlFocusREO Focus(Microscope m) => m.Get<MTBCtrlFocusREO>("MTBFocus");
-
-    static byte[] Int(int value) => MTBTool.ConvertCan29Data(value);
-
-    // the focus' writes as "sub:data", 4 bytes as int, 1 as number, else hex
-    static string Writes(REONode node)
+    static MTBCtrlFocusREO Focus(Microscope m)
     {
-        lock (node.Received)
-            return string.Join(",", node.Received.Where(r => r.CmdClass == 0x19 && r.CmdNr == 0xB0).Select(r => r.CmdSubNr + ":" +
-                (r.Data == null ? "" : r.Data.Length == 4 ? MTBTool.ConvertCan29Long(r.Data).ToString() :
-                r.Data.Length == 1 ? r.Data[0].ToString() : Convert.ToHexString(r.Data))));
+        return m.Get<MTBCtrlFocusREO>("MTBFocus");
+    }
+
+    static byte[] Int(int value)
+    {
+        return MTBTool.ConvertCan29Data(value);
     }
 
     // the drive: on a position write it reports moving and, unless it hangs, arrives; a stop halts it
@@ -53,16 +45,16 @@ public class FocusTests
     [Fact]
     public void SyncSetPositionSendsSpeedAndPosition()
     {
-        using (var m = new Microscope())
+        using (Microscope m = new Microscope())
         {
-            var focus = Focus(m);
-            var targets = new List<int>();
+            MTBCtrlFocusREO focus = Focus(m);
+            List<int> targets = new List<int>();
             focus.TargetPositionChanged += targets.Add;
             // without the node's events it times out
-            Assert.False(focus.SetPositionCmd(70000, Synchronous, 100));
+            Assert.False(focus.SetPositionCmd(70000, Microscope.Sync, 100));
             Drive(m.Node(0x24));
-            Assert.True(focus.SetPositionCmd(60000, Synchronous, 1000));
-            Assert.Equal("4:50,9:70000,4:50,9:60000", Writes(m.Node(0x24)));
+            Assert.True(focus.SetPositionCmd(60000, Microscope.Sync, 1000));
+            Assert.Equal("4:32 9:00011170 4:32 9:0000EA60", m.Got(0x24, 0x19, 0xB0));
             Assert.Equal(new[] { 70000, 60000 }, targets);
             Assert.Equal(60000, focus.Position);
         }
@@ -71,15 +63,15 @@ public class FocusTests
     [Fact]
     public void AsyncSetPositionSettlesOnAnswerUnlessMoving()
     {
-        using (var m = new Microscope())
+        using (Microscope m = new Microscope())
         {
-            var focus = Focus(m);
-            var node = m.Node(0x24);
-            Assert.True(focus.SetPositionCmd(70000, NonSynchronous, 0));
+            MTBCtrlFocusREO focus = Focus(m);
+            REONode node = m.Node(0x24);
+            Assert.True(focus.SetPositionCmd(70000, Microscope.Async, 0));
             Assert.True(focus.SettledEvent.WaitOne(5000));
             Assert.True(Microscope.WaitFor(() => !focus.IsBusy));
             Drive(node, hang: true);
-            focus.SetPositionCmd(80000, NonSynchronous, 0);
+            focus.SetPositionCmd(80000, Microscope.Async, 0);
             Assert.False(focus.SettledEvent.WaitOne(400));
             node.Send(7, 0xB0, 6, Int(80000));
             node.Send(7, 0xB0, 1, new byte[] { 0 });
@@ -89,61 +81,64 @@ public class FocusTests
     }
 
     [Fact]
-    public void PositionOutOfTheADRangeIsRefused()
+    public void PositionOutOfTheADRangeIsRefusedAndLeavesTheFocusIdle()
     {
-        using (var m = new Microscope())
+        using (Microscope m = new Microscope())
         {
-            Assert.False(Focus(m).SetPositionCmd(-1, Synchronous, 100));
-            Assert.False(Focus(m).SetPositionCmd(100001, Synchronous, 100));
-            Assert.Equal("", Writes(m.Node(0x24)));
+            Assert.False(Focus(m).SetPositionCmd(-1, Microscope.Sync, 100));
+            Assert.False(Focus(m).SetPositionCmd(100001, Microscope.Sync, 100));
+            Assert.False(Focus(m).IsBusy);
+            Assert.True(Focus(m).SettledEvent.WaitOne(0));
+            Assert.Equal("", m.Got(0x24, 0x19, 0xB0));
         }
     }
 
     [Theory]
-    [InlineData("REOMicroscope.xml", "15:FFFB")]
-    [InlineData(V2, "11:FB00")]
+    [InlineData("REOMicroscope.xml", "F:FFFB")]
+    [InlineData(Microscope.SyCop3, "B:FB00")]
     public void MoveDependsOnVersionAndWaitsForState0Or4(string file, string sent)
     {
-        using (var m = new Microscope(file))
+        using (Microscope m = new Microscope(file))
         {
-            var node = m.Node(0x24);
+            REONode node = m.Node(0x24);
             node.Send(7, 0xB0, 0x0A, new byte[] { 1 });
             Assert.True(Focus(m).MoveCmd(-5));
             Thread.Sleep(200);
-            Assert.Equal("", Writes(node));
+            Assert.Equal("", m.Got(0x24, 0x19, 0xB0));
             node.Send(7, 0xB0, 0x0A, new byte[] { 4 });
-            Assert.True(Microscope.WaitFor(() => Writes(node) == sent));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x24, 0x19, 0xB0) == sent));
         }
     }
 
     [Theory]
-    [InlineData("Axis", true, "12:,4:70")]
+    [InlineData("Axis", true, "C: 4:46 4:46 9:0000EA60")]
     [InlineData("None", false, "")]
-    public void StopAndSpeedOnlyForAnAxis(string motorization, bool done, string sent)
+    public void StopAndSpeedOnlyForAnAxisWhichMovesAtTheClientsSpeed(string motorization, bool done, string sent)
     {
-        using (var m = new Microscope(edit: c =>
+        using (Microscope m = new Microscope(edit: c =>
             ((XmlElement)c.SelectSingleNode("//Component[@ID='MTBFocus']")).SetAttribute("Motorization", motorization)))
         {
-            var focus = Focus(m);
-            var node = m.Node(0x24);
+            MTBCtrlFocusREO focus = Focus(m);
+            REONode node = m.Node(0x24);
             node.Set(0xB0, 5, null, new byte[] { 33 });
             node.Set(0xB0, 6, null, Int(1234));
             Assert.Equal(33, focus.ReadContinualSpeed());
             Assert.Equal(done ? 1234 : -1, focus.ReadPosition());
             Assert.Equal(done, focus.StopCmd());
-            Assert.Equal(done, focus.SetContinualSpeedCmd(70));
+            Assert.Equal(done, focus.SetContinualSpeed(70));
+            Assert.Equal(done, focus.SetPositionCmd(60000, Microscope.Async, 0));
             Thread.Sleep(100);
-            Assert.True(Microscope.WaitFor(() => Writes(node) == sent));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x24, 0x19, 0xB0) == sent));
         }
     }
 
     [Fact]
     public void LimitStatusReportsTransitionsOnce()
     {
-        using (var m = new Microscope())
+        using (Microscope m = new Microscope())
         {
-            var focus = Focus(m);
-            var seen = new List<string>();
+            MTBCtrlFocusREO focus = Focus(m);
+            List<string> seen = new List<string>();
             focus.HWLimitReached += (on, limit) => seen.Add("HW " + on + " " + limit);
             focus.SWLimitReached += (on, limit) => seen.Add("SW " + on + " " + limit);
             foreach (byte status in new byte[] { 1, 1, 2, 4, 0 })
@@ -154,13 +149,13 @@ public class FocusTests
 
     [Theory]
     [InlineData("REOMicroscope.xml", 28935)]
-    [InlineData(V2, 10000)]
+    [InlineData(Microscope.SyCop3, 10000)]
     public void LimitOriginPositionEventsScaledBeforeV3(string file, int expected)
     {
-        using (var m = new Microscope(file))
+        using (Microscope m = new Microscope(file))
         {
-            var focus = Focus(m);
-            var seen = new List<string>();
+            MTBCtrlFocusREO focus = Focus(m);
+            List<string> seen = new List<string>();
             focus.SWLimitEnabled += (upper, on) => seen.Add("enabled " + on);
             focus.SWLimitChanged += (upper, limit) => seen.Add("limit " + limit);
             focus.MeasurementOriginChanged += o => seen.Add("origin " + o);
@@ -176,14 +171,14 @@ public class FocusTests
     [Fact]
     public void LowerSWLimitWrittenEnabledAndRead()
     {
-        using (var m = new Microscope())
+        using (Microscope m = new Microscope())
         {
-            var focus = Focus(m);
+            MTBCtrlFocusREO focus = Focus(m);
             Assert.False(focus.SetSWLimit(true, 500));
             Assert.False(focus.EnableSWLimit(true, true));
             Assert.True(focus.SetSWLimit(false, 500));
             Assert.True(focus.EnableSWLimit(false, false));
-            Assert.True(Microscope.WaitFor(() => Writes(m.Node(0x24)) == "20:1,20:2,20:0"));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x24, 0x19, 0xB0) == "14:01 14:02 14:00"));
             Assert.Equal(100, focus.GetSWLimit(false));
             Assert.Equal(100000, focus.GetSWLimit(true));
             Assert.True(focus.IsSWLimitEnabled(false));
@@ -196,10 +191,10 @@ public class FocusTests
     [Fact]
     public void MeasurementPositionAndOrigin()
     {
-        using (var m = new Microscope())
+        using (Microscope m = new Microscope())
         {
-            var focus = Focus(m);
-            var seen = new List<string>();
+            MTBCtrlFocusREO focus = Focus(m);
+            List<string> seen = new List<string>();
             focus.MeasurementOriginChanged += o => seen.Add("origin " + o);
             focus.MeasurementPositionChanged += p => seen.Add("at " + p);
             Assert.True(focus.SetMeasurementPosition(2000));
@@ -214,36 +209,35 @@ public class FocusTests
     }
 
     [Theory]
-    [InlineData("REOMicroscope.xml", Synchronous)]
-    [InlineData("REOMicroscope.xml", NonSynchronous)]
-    [InlineData(V2, Synchronous)]
+    [InlineData("REOMicroscope.xml", Microscope.Sync)]
+    [InlineData("REOMicroscope.xml", Microscope.Async)]
+    [InlineData(Microscope.SyCop3, Microscope.Sync)]
     public void ReferenceCalibrationSequence(string file, MTBCmdSetModes mode)
     {
-        using (var m = new Microscope(file))
+        using (Microscope m = new Microscope(file))
         {
-            var focus = Focus(m);
-            var node = m.Node(0x24);
-            var events = new ConcurrentQueue<MTBCalibrationModes>();
+            MTBCtrlFocusREO focus = Focus(m);
+            ConcurrentQueue<MTBCalibrationModes> events = new ConcurrentQueue<MTBCalibrationModes>();
             focus.CalibrationChanged += events.Enqueue;
-            Drive(node);
-            Assert.True(focus.Calibrate(Reference, mode, 5000));
+            Drive(m.Node(0x24));
+            Assert.True(focus.Calibrate(MTBCalibrationModes.Reference, mode, 5000));
             Assert.True(Microscope.WaitFor(() => !focus.IsBusy));
-            Assert.Equal(new[] { Calibrating, Reference }, events);
-            // high end, back and forth slowly, zero-move distance (1000 in both), speed back
-            Assert.Equal("7:0,4:100,9:100000,4:10,9:98000,4:10,9:100000,7:0,4:100,9:1000,4:50", Writes(node));
+            Assert.Equal(new[] { MTBCalibrationModes.Calibrating, MTBCalibrationModes.Reference }, events);
+            // high end (100000), back (98000) and forth slowly, zero-move distance (1000 in both), speed back
+            Assert.Equal("7:00000000 4:64 9:000186A0 4:0A 9:00017ED0 4:0A 9:000186A0 7:00000000 4:64 9:000003E8 4:32", m.Got(0x24, 0x19, 0xB0));
         }
     }
 
     [Theory]
     [InlineData(0, false, 5000, "")]
-    [InlineData(1, true, 200, "12:,")]
+    [InlineData(1, true, 200, "C: ")]
     public void SyncCalibrationStopsOffHighEndOrByWatchdog(byte limit, bool hang, int timeout, string stop)
     {
-        using (var m = new Microscope())
+        using (Microscope m = new Microscope())
         {
             Drive(m.Node(0x24), hang, limit);
-            Assert.False(Focus(m).Calibrate(Reference, Synchronous, timeout));
-            Assert.Equal("7:0,4:100,9:100000," + stop + "4:50", Writes(m.Node(0x24)));
+            Assert.False(Focus(m).Calibrate(MTBCalibrationModes.Reference, Microscope.Sync, timeout));
+            Assert.Equal("7:00000000 4:64 9:000186A0 " + stop + "4:32", m.Got(0x24, 0x19, 0xB0));
             Assert.False(Focus(m).IsBusy);
         }
     }
@@ -251,22 +245,21 @@ public class FocusTests
     [Fact]
     public void StopEndsCalibrationSecondRefusedAbortWrites7()
     {
-        using (var m = new Microscope())
+        using (Microscope m = new Microscope())
         {
-            var focus = Focus(m);
-            var node = m.Node(0x24);
-            var events = new ConcurrentQueue<MTBCalibrationModes>();
+            MTBCtrlFocusREO focus = Focus(m);
+            ConcurrentQueue<MTBCalibrationModes> events = new ConcurrentQueue<MTBCalibrationModes>();
             focus.CalibrationChanged += events.Enqueue;
-            Drive(node, hang: true);
-            Assert.True(focus.Calibrate(Reference, NonSynchronous, 0));
-            Assert.True(Microscope.WaitFor(() => Writes(node).EndsWith("9:100000")));
-            Assert.False(focus.Calibrate(Reference, NonSynchronous, 0));
+            Drive(m.Node(0x24), hang: true);
+            Assert.True(focus.Calibrate(MTBCalibrationModes.Reference, Microscope.Async, 0));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x24, 0x19, 0xB0).EndsWith("9:000186A0")));
+            Assert.False(focus.Calibrate(MTBCalibrationModes.Reference, Microscope.Async, 0));
             Assert.True(focus.StopCmd());
             Assert.True(Microscope.WaitFor(() => !focus.IsBusy));
-            Assert.Equal("7:0,4:100,9:100000,12:,4:50", Writes(node));
-            Assert.True(focus.Calibrate(Abort, NonSynchronous, 0));
-            Assert.True(Microscope.WaitFor(() => Writes(node).EndsWith("4:50,7:0")));
-            Assert.Equal(new[] { Calibrating, Abort }, events);
+            Assert.Equal("7:00000000 4:64 9:000186A0 C: 4:32", m.Got(0x24, 0x19, 0xB0));
+            Assert.True(focus.Calibrate(MTBCalibrationModes.Abort, Microscope.Async, 0));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x24, 0x19, 0xB0).EndsWith("4:32 7:00000000")));
+            Assert.Equal(new[] { MTBCalibrationModes.Calibrating, MTBCalibrationModes.Abort }, events);
         }
     }
 }

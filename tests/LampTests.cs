@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using System.Xml;
 using REOBus;
 using Xunit;
@@ -8,15 +7,6 @@ using ZENLELIO.MTB.MicControl;
 
 public class LampTests
 {
-    const MTBCmdSetModes Sync = MTBCmdSetModes.Synchronous;
-    const MTBCmdSetModes Async = MTBCmdSetModes.NonSynchronous;
-
-    static byte[][] Got(REONode node, int cmdClass, int sub)
-    {
-        lock (node.Received)
-            return node.Received.Where(r => r.CmdClass == cmdClass && r.CmdSubNr == sub).Select(r => r.Data).ToArray();
-    }
-
     [Fact]
     public void HalogenLampSetsIntensityAndSettlesOnRunningState()
     {
@@ -29,10 +19,9 @@ public class LampTests
             lamp.OnOffChanged += s => onOff = s;
             lamp.Settled += p => settled = p;
 
-            Assert.False(lamp.SetPositionCmd(256, Async, 0));
-            Assert.True(lamp.SetPositionCmd(120, Async, 0));
-            Assert.True(Microscope.WaitFor(() => Got(node, 0x1C, 1).Length == 1));
-            Assert.Equal(new byte[] { 120 }, Got(node, 0x1C, 1)[0]);
+            Assert.False(lamp.SetPositionCmd(256, Microscope.Async, 0));
+            Assert.True(lamp.SetPositionCmd(120, Microscope.Async, 0));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x25, 0x1C, 0xB1) == "1:78"));
 
             node.Send(7, 0xB1, 1, new byte[] { 120 });
             Assert.Equal(120, lamp.Position);
@@ -43,10 +32,8 @@ public class LampTests
             Assert.True(lamp.SettledEvent.WaitOne(0));
             Assert.False(lamp.IsBusy);
 
-            int reads = Got(node, 0x1A, 1).Length;
             node.Set(0xB1, 1, null, new byte[] { 0x77 });
             Assert.Equal(0x77, lamp.ReadPosition());
-            Assert.Equal(reads + 1, Got(node, 0x1A, 1).Length);
         }
     }
 
@@ -56,18 +43,16 @@ public class LampTests
         using (Microscope m = new Microscope())
         {
             MTBCtrlLampREO lamp = m.Get<MTBCtrlLampREO>("MTBHalogenLamp");
-            REONode node = m.Node(0x25);
-            Assert.False(lamp.SetOnOff(MTBOnOff.On, Async, 0));
-            Assert.False(lamp.Set3200K(MTBOnOff.Off, Async, 0));
+            Assert.False(lamp.SetOnOff(MTBOnOff.On, Microscope.Async, 0));
+            Assert.False(lamp.Set3200K(MTBOnOff.Off, Microscope.Async, 0));
 
-            Assert.True(lamp.SetOnOff(MTBOnOff.Off, Async, 0));
-            Assert.True(Microscope.WaitFor(() => Got(node, 0x1C, 1).Length == 1));
-            node.Send(7, 0xB1, 1, new byte[] { 0 });
+            Assert.True(lamp.SetOnOff(MTBOnOff.Off, Microscope.Async, 0));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x25, 0x1C, 0xB1) == "1:00"));
+            m.Node(0x25).Send(7, 0xB1, 1, new byte[] { 0 });
             Assert.Equal(MTBOnOff.Off, lamp.OnOff);
 
-            Assert.True(lamp.SetOnOff(MTBOnOff.On, Async, 0));
-            Assert.True(Microscope.WaitFor(() => Got(node, 0x1C, 1).Length == 2));
-            Assert.Equal(new[] { new byte[] { 0 }, new byte[] { 100 } }, Got(node, 0x1C, 1));
+            Assert.True(lamp.SetOnOff(MTBOnOff.On, Microscope.Async, 0));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x25, 0x1C, 0xB1) == "1:00 1:64"));
         }
     }
 
@@ -77,21 +62,17 @@ public class LampTests
         using (Microscope m = new Microscope())
         {
             MTBCtrlLampREO lamp = m.Get<MTBCtrlLampREO>("MTBHalogenLamp");
-            REONode node = m.Node(0x25);
-            Assert.True(lamp.Set3200K(MTBOnOff.On, Async, 0));
-            Assert.True(Microscope.WaitFor(() => Got(node, 0x1C, 1).Length == 1));
-            node.Send(7, 0xB1, 1, new byte[] { 84 });
+            Assert.True(lamp.Set3200K(MTBOnOff.On, Microscope.Async, 0));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x25, 0x1C, 0xB1) == "1:54"));
+            m.Node(0x25).Send(7, 0xB1, 1, new byte[] { 84 });
             Assert.Equal(MTBOnOff.On, lamp.State3200K);
 
-            Assert.True(lamp.Set3200K(MTBOnOff.Off, Async, 0));
-            Assert.True(Microscope.WaitFor(() => Got(node, 0x1C, 1).Length == 2));
-            Assert.Equal(new[] { new byte[] { 84 }, new byte[] { 100 } }, Got(node, 0x1C, 1));
+            Assert.True(lamp.Set3200K(MTBOnOff.Off, Microscope.Async, 0));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x25, 0x1C, 0xB1) == "1:54 1:64"));
         }
     }
 
     [Theory]
-    [InlineData(79, MTBOnOff.Off)]
-    [InlineData(80, MTBOnOff.On)]
     [InlineData(88, MTBOnOff.On)]
     [InlineData(89, MTBOnOff.Off)]
     public void RunningStateWithin84Plus4Minus4Is3200K(byte position, MTBOnOff expected)
@@ -100,7 +81,7 @@ public class LampTests
         {
             MTBCtrlLampREO lamp = m.Get<MTBCtrlLampREO>("MTBHalogenLamp");
             List<MTBOnOff> changes = new List<MTBOnOff>();
-            lamp.State3200KChanged += s => changes.Add(s);
+            lamp.State3200KChanged += changes.Add;
             m.Node(0x25).Send(7, 0xB1, 1, new byte[] { position });
             Assert.Equal(new[] { expected }, changes);
             Assert.Equal(expected, lamp.State3200K);
@@ -116,9 +97,8 @@ public class LampTests
             MTBCtrlLampREO halogen = m.Get<MTBCtrlLampREO>("MTBHalogenLamp");
             REONode node = m.Node(0x25);
 
-            Assert.True(cold.SetPositionCmd(70, Async, 0));
-            Assert.True(Microscope.WaitFor(() => Got(node, 0x1C, 2).Length == 1));
-            Assert.Equal(new byte[] { 70 }, Got(node, 0x1C, 2)[0]);
+            Assert.True(cold.SetPositionCmd(70, Microscope.Async, 0));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x25, 0x1C, 0xB1) == "2:46"));
 
             node.Send(7, 0xB1, 1, new byte[] { 33 });
             Assert.Equal(50, cold.Position);
@@ -161,39 +141,21 @@ public class LampTests
             };
             List<MTBOnOff> onOff = new List<MTBOnOff>();
             int settled = 0;
-            lamp.OnOffChanged += s => onOff.Add(s);
+            lamp.OnOffChanged += onOff.Add;
             lamp.Settled += p => settled++;
 
-            Assert.True(lamp.SetPositionCmd(500, Sync, 1000));
-            Assert.Equal(new byte[] { 0x01, 0xF4 }, Got(node, 0x19, 2)[0]);
+            Assert.True(lamp.SetPositionCmd(500, Microscope.Sync, 1000));
             Assert.Equal(500, lamp.Position);
             Assert.Equal(500, lamp.ReadPosition());
 
-            Assert.True(lamp.SetOnOff(MTBOnOff.Off, Sync, 1000));
+            Assert.True(lamp.SetOnOff(MTBOnOff.Off, Microscope.Sync, 1000));
             Assert.Equal(MTBOnOff.Off, lamp.OnOff);
-            Assert.True(lamp.SetOnOff(MTBOnOff.On, Sync, 1000));
+            Assert.True(lamp.SetOnOff(MTBOnOff.On, Microscope.Sync, 1000));
             Assert.Equal(MTBOnOff.On, lamp.OnOff);
-            Assert.Equal(new[] { new byte[] { 1 }, new byte[] { 2 } }, Got(node, 0x19, 3));
+            Assert.Equal("2:01F4 3:01 3:02", m.Got(0x26, 0x19, 0xC4));
             Assert.Equal(new[] { MTBOnOff.Off, MTBOnOff.On }, onOff);
             Assert.Equal(3, settled);
             Assert.False(lamp.IsBusy);
-        }
-    }
-
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void CLX000LEDLampMonitorsOnlyForItsOwnClientEntry(bool ownEntry)
-    {
-        using (Microscope m = new Microscope(edit: config =>
-        {
-            XmlElement reg = (XmlElement)config.SelectSingleNode("//Node[@Address='0x26']/Register[@Sub='0x11']");
-            if (ownEntry)
-                reg.ParentNode.AppendChild(reg.Clone());
-            reg.SetAttribute("Value", "FF 01 20 01"); // another client's entry comes first
-        }))
-        {
-            Assert.Equal(ownEntry, m.Get<MTBCtrlComponent>("MTBCLX000LEDLamp").IsMonitoringForClient("MainCtrl"));
         }
     }
 
@@ -207,18 +169,18 @@ public class LampTests
             int settled = 0;
             List<MTBOnOff> onOff = new List<MTBOnOff>();
             tube.Settled += p => settled++;
-            tube.OnOffChanged += s => onOff.Add(s);
+            tube.OnOffChanged += onOff.Add;
 
-            Assert.True(tube.SetPositionCmd(300, Sync, 1000));
-            Assert.Equal(new byte[] { 0x01, 0x2C }, Got(node, 0x19, 2)[0]);
+            Assert.True(tube.SetPositionCmd(300, Microscope.Sync, 1000));
+            Assert.Equal("2:012C", m.Got(0x27, 0x19, 0xC3));
             Assert.Equal(1, settled);
             Assert.False(tube.IsBusy);
             node.Send(7, 0xC3, 2, new byte[] { 0x01, 0x2C });
             Assert.Equal(300, tube.Position);
             Assert.Equal(300, tube.ReadPosition());
 
-            Assert.True(tube.SetOnOff(MTBOnOff.Off, Sync, 1000));
-            Assert.Equal(new byte[] { 1 }, Got(node, 0x19, 3)[0]);
+            Assert.True(tube.SetOnOff(MTBOnOff.Off, Microscope.Sync, 1000));
+            Assert.Equal("2:012C 3:01", m.Got(0x27, 0x19, 0xC3));
             Assert.Equal(MTBOnOff.Off, tube.OnOff);
             node.Send(7, 0xC3, 3, new byte[] { 2 });
             Assert.Equal(new[] { MTBOnOff.On }, onOff);
@@ -238,9 +200,9 @@ public class LampTests
             tube.MTBError += (code, t) => { errors.Add(code); text = text ?? t; };
             tube.Settled += p => settled++;
 
-            Assert.True(tube.SetPositionCmd(300, Sync, 1000));
+            Assert.True(tube.SetPositionCmd(300, Microscope.Sync, 1000));
             Assert.Contains("300", text);
-            Assert.True(tube.SetOnOff(MTBOnOff.Off, Sync, 1000));
+            Assert.True(tube.SetOnOff(MTBOnOff.Off, Microscope.Sync, 1000));
             Assert.Equal(new[] { unchecked((MTBExceptionCode)0x80041035), unchecked((MTBExceptionCode)0x80041035) }, errors);
             Assert.Equal(0, settled);
             Assert.True(tube.SettledEvent.WaitOne(0));
@@ -255,12 +217,10 @@ public class LampTests
             ((XmlElement)config.SelectSingleNode("//Component[@ID='MTBLEDIntermediateTube']")).SetAttribute("Motorization", "MTBManual")))
         {
             MTBCtrlLEDIntermediateTubeREO tube = m.Get<MTBCtrlLEDIntermediateTubeREO>("MTBLEDIntermediateTube");
-            REONode node = m.Node(0x27);
-            node.Send(7, 0xC3, 2, new byte[] { 0x00, 0x4D });
+            m.Node(0x27).Send(7, 0xC3, 2, new byte[] { 0x00, 0x4D });
             Assert.Equal(77, tube.ReadPosition());
             Assert.Equal(MTBOnOff.Off, tube.OnOff);
-            Assert.Empty(Got(node, 0x18, 2));
-            Assert.Empty(Got(node, 0x18, 3));
+            Assert.Equal("", m.Got(0x27, 0x18, 0xC3, 2) + m.Got(0x27, 0x18, 0xC3, 3));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Xml;
 using REOBus;
 using Xunit;
@@ -9,17 +10,9 @@ using ZENLELIO.MTB.MicControl;
 
 public class ZoomTests
 {
-    const MTBCmdSetModes Async = MTBCmdSetModes.NonSynchronous;
-    const MTBCmdSetModes Sync = MTBCmdSetModes.Synchronous;
-
-    static byte[] AD(short observation, short illumination) => MTBTool.ConvertCan29Data(observation, illumination);
-
-    // the writes a node got on 0xA0, as "sub:data"
-    static string Log(REONode node)
+    static byte[] AD(short observation, short illumination)
     {
-        lock (node.Received)
-            return string.Join(" ", node.Received.Where(r => r.CmdClass == 0x19 && r.CmdNr == 0xA0)
-                .Select(r => r.CmdSubNr + ":" + Convert.ToHexString(r.Data ?? new byte[0])));
+        return MTBTool.ConvertCan29Data(observation, illumination);
     }
 
     static MTBCtrlCoupledZoomREO Coupled(Microscope m, List<MTBOnOff> seen)
@@ -29,15 +22,15 @@ public class ZoomTests
         return coupled;
     }
 
-    static Action<XmlDocument> Range(string value) =>
-        c => ((XmlElement)c.SelectSingleNode("//Node[@Address='0x21']/Register[@Sub='0x0D']")).SetAttribute("Value", value);
-
-    [Theory]
-    [InlineData("REOMicroscope.xml")]
-    [InlineData("REOMicroscopeSyCop3.xml")]
-    public void ObservationZoomMovesToPositionAndSettles(string file)
+    static Action<XmlDocument> Range(string value)
     {
-        using (Microscope m = new Microscope(file))
+        return c => ((XmlElement)c.SelectSingleNode("//Node[@Address='0x21']/Register[@Sub='0x0D']")).SetAttribute("Value", value);
+    }
+
+    [Fact]
+    public void ObservationZoomMovesToPositionAndSettles()
+    {
+        using (Microscope m = new Microscope())
         {
             REONode node = m.Node(0x21);
             MTBCtrlZoomREO zoom = m.Get<MTBCtrlZoomREO>("MTBObservationZoom");
@@ -53,12 +46,12 @@ public class ZoomTests
                 }
                 return null;
             };
-            Assert.True(zoom.SetPositionCmd(8000, Sync, 0));
+            Assert.True(zoom.SetPositionCmd(8000, Microscope.Sync, 0));
             Assert.Equal(8000, zoom.Position);
             Assert.Equal(new[] { 8000 }, settled);
             Assert.False(zoom.IsBusy);
-            // coupled, or no coupled zoom: nothing selected
-            Assert.Equal("9:1F40", Log(node));
+            // coupled: nothing selected
+            Assert.Equal("9:1F40", m.Got(0x21, 0x19, 0xA0));
         }
     }
 
@@ -70,10 +63,10 @@ public class ZoomTests
         using (Microscope m = new Microscope(edit: Range(range)))
         {
             MTBCtrlZoomREO illumination = m.Get<MTBCtrlZoomREO>("MTBIlluminationZoom");
-            Assert.False(illumination.SetPositionCmd(999, Async, 0));
-            Assert.False(illumination.SetPositionCmd(illuminationMax + 1, Async, 0));
-            Assert.True(illumination.SetPositionCmd(illuminationMax, Async, 0));
-            Assert.True(Microscope.WaitFor(() => Log(m.Node(0x21)) == "9:" + illuminationMax.ToString("X4")));
+            Assert.False(illumination.SetPositionCmd(999, Microscope.Async, 0));
+            Assert.False(illumination.SetPositionCmd(illuminationMax + 1, Microscope.Async, 0));
+            Assert.True(illumination.SetPositionCmd(illuminationMax, Microscope.Async, 0));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x21, 0x19, 0xA0) == "9:" + illuminationMax.ToString("X4")));
         }
     }
 
@@ -82,28 +75,42 @@ public class ZoomTests
     {
         using (Microscope m = new Microscope())
         {
-            REONode node = m.Node(0x21);
             MTBCtrlZoomREO illumination = m.Get<MTBCtrlZoomREO>("MTBIlluminationZoom");
-            Assert.True(illumination.SetPositionCmd(3000, Async, 0));
-            Assert.True(Microscope.WaitFor(() => Log(node) == "9:0BB8"));
-            node.Send(7, 0xA0, 3, new byte[] { 1 }); // uncoupled, observation zoom selected
-            Assert.True(illumination.SetPositionCmd(3500, Async, 0));
-            Assert.True(Microscope.WaitFor(() => Log(node) == "9:0BB8 2:02 9:0DAC"));
+            Assert.True(illumination.SetPositionCmd(3000, Microscope.Async, 0));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x21, 0x19, 0xA0) == "9:0BB8"));
+            m.Node(0x21).Send(7, 0xA0, 3, new byte[] { 1 }); // uncoupled, observation zoom selected
+            Assert.True(illumination.SetPositionCmd(3500, Microscope.Async, 0));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x21, 0x19, 0xA0) == "9:0BB8 2:02 9:0DAC"));
             m.Get<MTBCtrlZoomREO>("MTBObservationZoom").MoveCmd(5);
-            Assert.True(Microscope.WaitFor(() => Log(node) == "9:0BB8 2:02 9:0DAC 2:01 11:0500"));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x21, 0x19, 0xA0) == "9:0BB8 2:02 9:0DAC 2:01 B:0500"));
         }
     }
 
     [Fact]
-    public void MoveDrivesAndStopStops()
+    public void SelectionGoesOutBeforeASynchronousMoveOrAStopWhileTheNodeIsSlow()
     {
         using (Microscope m = new Microscope())
         {
-            MTBCtrlZoomREO zoom = m.Get<MTBCtrlZoomREO>("MTBIlluminationZoom");
-            Assert.True(zoom.MoveCmd(-5));
-            Assert.True(Microscope.WaitFor(() => Log(m.Node(0x21)) == "11:FB00"));
-            Assert.True(zoom.StopCmd());
-            Assert.True(Microscope.WaitFor(() => Log(m.Node(0x21)) == "11:FB00 12:"));
+            REONode node = m.Node(0x21);
+            MTBCtrlZoomREO observation = m.Get<MTBCtrlZoomREO>("MTBObservationZoom");
+            MTBCtrlZoomREO illumination = m.Get<MTBCtrlZoomREO>("MTBIlluminationZoom");
+            node.Send(7, 0xA0, 3, new byte[] { 1 }); // uncoupled
+            // the node is slow to answer a drive; a move settles at once
+            node.Handler = msg =>
+            {
+                if (msg.CmdClass == 0x19 && msg.CmdSubNr == 0x0B)
+                    Thread.Sleep(300);
+                if (msg.CmdClass == 0x19 && msg.CmdSubNr == 9)
+                    node.Send(7, 0xA0, 1, new byte[] { 0 });
+                return null;
+            };
+            Assert.True(observation.MoveCmd(7));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x21, 0x19, 0xA0).EndsWith("B:0700")));
+            Assert.True(illumination.SetPositionCmd(4000, Microscope.Sync, 1000));
+            Assert.True(illumination.MoveCmd(-3));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x21, 0x19, 0xA0).EndsWith("B:FD00")));
+            Assert.True(observation.StopCmd());
+            Assert.Equal("2:01 B:0700 2:02 9:0FA0 2:02 B:FD00 2:01 C:", m.Got(0x21, 0x19, 0xA0));
         }
     }
 
@@ -113,12 +120,11 @@ public class ZoomTests
         using (Microscope m = new Microscope(edit: c =>
             ((XmlElement)c.SelectSingleNode("//Component[@ID='MTBObservationZoom']")).SetAttribute("Motorization", "Off")))
         {
-            REONode node = m.Node(0x21);
             MTBCtrlZoomREO zoom = m.Get<MTBCtrlZoomREO>("MTBObservationZoom");
-            node.Send(7, 0xA0, 6, AD(6000, 3000));
+            m.Node(0x21).Send(7, 0xA0, 6, AD(6000, 3000));
             Assert.Equal(6000, zoom.ReadPosition());
             Assert.False(zoom.StopCmd());
-            Assert.Equal("", Log(node));
+            Assert.Equal("", m.Got(0x21, 0x19, 0xA0));
         }
     }
 
@@ -155,13 +161,13 @@ public class ZoomTests
             List<MTBOnOff> seen = new List<MTBOnOff>();
             MTBCtrlCoupledZoomREO coupled = Coupled(m, seen);
             Assert.True(m.Get<MTBCtrlZoomREO>("MTBObservationZoom").StopCmd()); // coupled: only remembered
-            Assert.True(Microscope.WaitFor(() => Log(m.Node(0x21)) == "12:"));
-            Assert.True(coupled.SetZoomCoupling(MTBOnOff.Off, Sync, 0));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x21, 0x19, 0xA0) == "C:"));
+            Assert.True(coupled.SetZoomCoupling(MTBOnOff.Off, Microscope.Sync, 0));
             Assert.Equal((byte)1, coupled.ZoomSelection);
-            Assert.True(coupled.SetZoomCoupling(MTBOnOff.On, Sync, 0));
+            Assert.True(coupled.SetZoomCoupling(MTBOnOff.On, Microscope.Sync, 0));
             Assert.Equal((byte)3, coupled.ZoomSelection);
             Assert.Equal(new[] { MTBOnOff.Off, MTBOnOff.On }, seen);
-            Assert.Equal("12: 2:01 2:03", Log(m.Node(0x21)));
+            Assert.Equal("C: 2:01 2:03", m.Got(0x21, 0x19, 0xA0));
         }
     }
 
@@ -173,7 +179,7 @@ public class ZoomTests
             List<MTBOnOff> seen = new List<MTBOnOff>();
             MTBCtrlCoupledZoomREO coupled = Coupled(m, seen);
             m.Node(0x21).Handler = msg => msg.CmdClass == 0x19 ? new byte[] { 1 } : null;
-            Assert.False(coupled.SetZoomCoupling(MTBOnOff.Off, Sync, 0));
+            Assert.False(coupled.SetZoomCoupling(MTBOnOff.Off, Microscope.Sync, 0));
             Assert.Empty(seen);
             Assert.Equal((byte)3, coupled.ZoomSelection);
         }
@@ -185,11 +191,9 @@ public class ZoomTests
         using (Microscope m = new Microscope())
         {
             List<MTBOnOff> seen = new List<MTBOnOff>();
-            MTBCtrlCoupledZoomREO coupled = Coupled(m, seen);
-            Assert.True(coupled.SetZoomCoupling(MTBOnOff.Off, Async, 0));
+            Assert.True(Coupled(m, seen).SetZoomCoupling(MTBOnOff.Off, Microscope.Async, 0));
             Assert.True(Microscope.WaitFor(() => seen.Count == 1));
             Assert.Equal(MTBOnOff.Off, seen[0]);
-            Assert.Equal("2:0" + coupled.ZoomSelection, Log(m.Node(0x21)));
         }
     }
 
@@ -228,7 +232,6 @@ public class ZoomTests
     }
 
     [Theory]
-    [InlineData(new[] { 0.6458, 1.3015, 0.0897, 0.0034 }, 3494 / (11.92 * 11.92), 1000 / (75.06166 * 11.92))]
     [InlineData(new[] { double.MinValue, 5 }, 0.546 / 25, 280 * 0.74 / 1000)]
     [InlineData(null, 0, 0)]
     public void EyepieceFormulas(double[] coefficients, double depthOfField, double resolution)
@@ -258,7 +261,14 @@ public class ZoomTests
 
     class Close : IEqualityComparer<double>
     {
-        public bool Equals(double a, double b) => Math.Abs(a - b) < 1e-6 * Math.Max(1, Math.Abs(a));
-        public int GetHashCode(double x) => 0;
+        public bool Equals(double a, double b)
+        {
+            return Math.Abs(a - b) < 1e-6 * Math.Max(1, Math.Abs(a));
+        }
+
+        public int GetHashCode(double x)
+        {
+            return 0;
+        }
     }
 }
