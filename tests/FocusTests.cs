@@ -21,7 +21,7 @@ public class FocusTests
     }
 
     // the drive: on a position write it reports moving and, unless it hangs, arrives; a stop halts it
-    static void Drive(REONode node, bool hang = false, byte limit = 1)
+    static void Drive(REONode node, bool hang = false, byte limit = 2)
     {
         node.Set(0xB0, 3, null, new[] { limit });
         node.Handler = msg =>
@@ -168,17 +168,19 @@ public class FocusTests
         }
     }
 
-    [Fact]
-    public void LowerSWLimitWrittenEnabledAndRead()
+    [Theory]
+    [InlineData("REOMicroscope.xml", "000001F4")]
+    [InlineData(Microscope.SyCop3, "000005A7")]   // before version 3 in units of 1 / 2.8935: 500 -> 1447, 289 -> 100
+    public void LowerSWLimitWrittenEnabledAndRead(string file, string written)
     {
-        using (Microscope m = new Microscope())
+        using (Microscope m = new Microscope(file))
         {
             MTBCtrlFocusREO focus = Focus(m);
             Assert.False(focus.SetSWLimit(true, 500));
             Assert.False(focus.EnableSWLimit(true, true));
             Assert.True(focus.SetSWLimit(false, 500));
             Assert.True(focus.EnableSWLimit(false, false));
-            Assert.True(Microscope.WaitFor(() => m.Got(0x24, 0x19, 0xB0) == "14:01 14:02 14:00"));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x24, 0x19, 0xB0) == "14:01" + written + " 14:02" + written + " 14:00"));
             Assert.Equal(100, focus.GetSWLimit(false));
             Assert.Equal(100000, focus.GetSWLimit(true));
             Assert.True(focus.IsSWLimitEnabled(false));
@@ -229,8 +231,8 @@ public class FocusTests
     }
 
     [Theory]
-    [InlineData(0, false, 5000, "")]
-    [InlineData(1, true, 200, "C: ")]
+    [InlineData(1, false, 5000, "")]    // at the lower limit, not the upper
+    [InlineData(2, true, 200, "C: ")]
     public void SyncCalibrationStopsOffHighEndOrByWatchdog(byte limit, bool hang, int timeout, string stop)
     {
         using (Microscope m = new Microscope())
@@ -256,10 +258,12 @@ public class FocusTests
             Assert.False(focus.Calibrate(MTBCalibrationModes.Reference, Microscope.Async, 0));
             Assert.True(focus.StopCmd());
             Assert.True(Microscope.WaitFor(() => !focus.IsBusy));
-            Assert.Equal("7:00000000 4:64 9:000186A0 C: 4:32", m.Got(0x24, 0x19, 0xB0));
+            // a later move at the client's speed, not the calibration's
+            Assert.True(focus.SetPositionCmd(60000, Microscope.Async, 0));
+            Assert.True(Microscope.WaitFor(() => m.Got(0x24, 0x19, 0xB0) == "7:00000000 4:64 9:000186A0 C: 4:32 4:32 9:0000EA60"));
             Assert.True(focus.Calibrate(MTBCalibrationModes.Abort, Microscope.Async, 0));
-            Assert.True(Microscope.WaitFor(() => m.Got(0x24, 0x19, 0xB0).EndsWith("4:32 7:00000000")));
-            Assert.Equal(new[] { MTBCalibrationModes.Calibrating, MTBCalibrationModes.Abort }, events);
+            Assert.True(Microscope.WaitFor(() => m.Got(0x24, 0x19, 0xB0).EndsWith("9:0000EA60 7:00000000")));
+            Assert.Equal(new[] { MTBCalibrationModes.Calibrating, MTBCalibrationModes.Abort, MTBCalibrationModes.Abort }, events);
         }
     }
 }

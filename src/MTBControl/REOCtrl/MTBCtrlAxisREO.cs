@@ -313,7 +313,7 @@ namespace ZENLELIO.MTB.MicControl
             //check high end
             int limitStatus;
             ReadLimitStatus(out limitStatus);
-            if ((limitStatus & 0x01) != 0x01)
+            if ((limitStatus & 0x02) != 0x02)
                 m_CalibrationIsToStop = true;
 
             if (IsCalibrationToStop())
@@ -352,8 +352,13 @@ namespace ZENLELIO.MTB.MicControl
         {
             if (m_CalibrationIsToStop)
             {
+                m_CalibrationContinualSpeed = Int32.MinValue;
                 SetContinualSpeedCmd(m_ContinualSpeed, MTBCmdSetModes.Synchronous);
                 Interlocked.Exchange(ref m_CalibrationRunning, 0);
+
+                // signal that the calibration process has been aborted
+                this.OnCalibrationChanged(MTBCalibrationModes.Abort);
+                m_CalibrationMode = MTBCalibrationModes.Abort;
                 m_Device.UpdateComponentIsBusy(m_ID, BusyState.Free);
                 return true;
             }
@@ -660,6 +665,7 @@ namespace ZENLELIO.MTB.MicControl
                             CalibrateCmd(null);
 
                             calibWatchDog.Change(-1, -1);
+                            calibWatchDog.Dispose();
                             if (m_CalibrationIsToStop)
                                 return false;
                         }
@@ -697,7 +703,12 @@ namespace ZENLELIO.MTB.MicControl
             if (upper)
                 return false;
 
-            byte[] dataLimitTypeIN = MTBTool.ConvertCan29Data(new object[1]{ (byte)1 });
+            if (m_Device.ApplicationVersion < 3.0)
+            {
+                limit = (int)Math.Round(limit * 2.8935);
+            }
+
+            byte[] dataLimitTypeIN = MTBTool.ConvertCan29Data(new object[2]{ (byte)1, limit });
 
             if (!m_BaseREOComponent.SendMsg(MTBCmdSetModes.NonSynchronous,
                                             25,
@@ -705,7 +716,7 @@ namespace ZENLELIO.MTB.MicControl
                                             dataLimitTypeIN, null, new int[1]))
                 return false;
 
-            byte[] dataLimitTypeNoIN = MTBTool.ConvertCan29Data(new object[1]{ (byte)2 });
+            byte[] dataLimitTypeNoIN = MTBTool.ConvertCan29Data(new object[2]{ (byte)2, limit });
 
             return m_BaseREOComponent.SendMsg(MTBCmdSetModes.NonSynchronous,
                                               25,
@@ -728,7 +739,13 @@ namespace ZENLELIO.MTB.MicControl
                                                 null, out outMessage, 0, new int[1] { -1 }))
                 return m_MinPositionADValue;
 
-            return MTBTool.ConvertCan29Long((byte[])outMessage, 1);
+            int limit = MTBTool.ConvertCan29Long((byte[])outMessage, 1);
+            if (m_Device.ApplicationVersion < 3.0)
+            {
+                limit = (int)Math.Round(limit / 2.8935);
+            }
+
+            return limit;
         }
 
         /// <summary>
