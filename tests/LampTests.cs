@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Xml;
 using REOBus;
@@ -43,9 +44,6 @@ public class LampTests
         using (Microscope m = new Microscope())
         {
             MTBCtrlLampREO lamp = m.Get<MTBCtrlLampREO>("MTBHalogenLamp");
-            Assert.False(lamp.SetOnOff(MTBOnOff.On, Microscope.Async, 0));
-            Assert.False(lamp.Set3200K(MTBOnOff.Off, Microscope.Async, 0));
-
             Assert.True(lamp.SetOnOff(MTBOnOff.Off, Microscope.Async, 0));
             Assert.True(Microscope.WaitFor(() => m.Got(0x25, 0x1C, 0xB1) == "1:00"));
             m.Node(0x25).Send(7, 0xB1, 1, new byte[] { 0 });
@@ -53,6 +51,28 @@ public class LampTests
 
             Assert.True(lamp.SetOnOff(MTBOnOff.On, Microscope.Async, 0));
             Assert.True(Microscope.WaitFor(() => m.Got(0x25, 0x1C, 0xB1) == "1:00 1:64"));
+        }
+    }
+
+    [Fact]
+    public void RefusedOnOffOr3200KLeavesTheLampIdle()
+    {
+        // a lamp whose range ends below 84
+        using (Microscope m = new Microscope(edit: config =>
+            ((XmlElement)config.SelectSingleNode("//Component[@ID='MTBHalogenLamp']")).SetAttribute("MaxPosition", "80")))
+        {
+            MTBCtrlLampREO lamp = m.Get<MTBCtrlLampREO>("MTBHalogenLamp");
+            // no intensity remembered to switch on or back to; 84 out of range
+            foreach (Func<bool> refused in new Func<bool>[] {
+                () => lamp.SetOnOff(MTBOnOff.On, Microscope.Async, 0),
+                () => lamp.Set3200K(MTBOnOff.Off, Microscope.Async, 0),
+                () => lamp.Set3200K(MTBOnOff.On, Microscope.Async, 0) })
+            {
+                Assert.False(refused());
+                Assert.False(lamp.IsBusy);
+                Assert.True(lamp.SettledEvent.WaitOne(0));
+            }
+            Assert.Equal("", m.Got(0x25, 0x1C, 0xB1));
         }
     }
 

@@ -292,8 +292,6 @@ namespace ZENLELIO.MTB.MicControl
             int timeout)
         {
             int position = 0;
-            m_SettledEvent.Reset();
-            m_Device.UpdateComponentIsBusy(m_ID, BusyState.COMMAND_BUSY);
             if (onOff == MTBOnOff.ON)
             {
                 position = 84;
@@ -306,7 +304,13 @@ namespace ZENLELIO.MTB.MicControl
                 else
                     return false;
             }
-            return SetPositionCmd(position, mode, timeout);
+            m_SettledEvent.Reset();
+            m_Device.UpdateComponentIsBusy(m_ID, BusyState.COMMAND_BUSY);
+            if (SetPositionCmd(position, mode, timeout))
+                return true;
+            m_SettledEvent.Set();
+            m_Device.UpdateComponentIsBusy(m_ID, BusyState.NOT_BUSY);
+            return false;
         }
 
         /// <summary>
@@ -328,8 +332,6 @@ namespace ZENLELIO.MTB.MicControl
             int timeout)
         {
             int position = 0;
-            m_SettledEvent.Reset();
-            m_Device.UpdateComponentIsBusy(m_ID, BusyState.COMMAND_BUSY);
             if (onOff == MTBOnOff.OFF)
             {
                 position = 0;
@@ -343,7 +345,13 @@ namespace ZENLELIO.MTB.MicControl
                 else
                     return false;
             }
-            return SetPositionCmd(position, MTBCmdSetModes.ASYNC, 0);
+            m_SettledEvent.Reset();
+            m_Device.UpdateComponentIsBusy(m_ID, BusyState.COMMAND_BUSY);
+            if (SetPositionCmd(position, MTBCmdSetModes.ASYNC, 0))
+                return true;
+            m_SettledEvent.Set();
+            m_Device.UpdateComponentIsBusy(m_ID, BusyState.NOT_BUSY);
+            return false;
         }
 
         /// <summary>
