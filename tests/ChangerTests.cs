@@ -163,6 +163,17 @@ public class ChangerTests
     }
 
     [Fact]
+    public void ObservationModeWithoutMotorReadsItsStoredMode()
+    {
+        using (Microscope m = new Microscope(Microscope.SyCop3, config =>
+            ((XmlElement)config.SelectSingleNode("//Component[@ID='MTBObservationModeChanger']")).SetAttribute("Motorization", "None")))
+        {
+            m.Node(0x23).Send(7, 0xE0, 6, new byte[] { 5 });
+            Assert.Equal(2, m.Get<MTBCtrlChangerREO>("MTBObservationModeChanger").ReadPosition());
+        }
+    }
+
+    [Fact]
     public void ReflectorMovesAsSingleSlider()
     {
         using (Microscope m = new Microscope())

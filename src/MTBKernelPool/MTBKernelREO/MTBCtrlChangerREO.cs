@@ -295,6 +295,7 @@ namespace ZENLELIO.MTB.MicControl
                     m_EnableObjectiveChangedEvents = false;
                     if (!m_MicroscopeManager.StartReadObjectives(m_MaxPosition))
                     {
+                        m_EnableObjectiveChangedEvents = true;
                         this.ConfigurationHasChanged = true;
                         TraceConfigChanged("Failed reading REO objectives", "", "");
                         return false;
@@ -304,6 +305,7 @@ namespace ZENLELIO.MTB.MicControl
             }
             catch (Exception exc)
             {
+                m_EnableObjectiveChangedEvents = true;
                 ConfigurationHasChanged = true;
                 TraceConfigChanged("General failure", "", "");
                 throw new MTBException(MTBResource.Instance.GetResString("errInitFromHW"), ErrorCode.MTBComponentNotOperational, exc);
@@ -621,7 +623,7 @@ namespace ZENLELIO.MTB.MicControl
         public override int ReadPosition()
         {
             int position = base.ReadPosition();
-            if (position < 0)
+            if (position < 0 || m_Motorization == MTBMotorization.WithoutMotor)
                 return position;
 
             return ObservationModePositions[position];
@@ -725,6 +727,7 @@ namespace ZENLELIO.MTB.MicControl
                     m_EnableFilterChangedEvents = false;
                     if (!m_MicroscopeManager.StartReadFilters(m_MaxPosition))
                     {
+                        m_EnableFilterChangedEvents = true;
                         this.ConfigurationHasChanged = true;
                         TraceConfigChanged("Failed reading REO filters", "", "");
                         return false;
@@ -734,6 +737,7 @@ namespace ZENLELIO.MTB.MicControl
             }
             catch (Exception exc)
             {
+                m_EnableFilterChangedEvents = true;
                 ConfigurationHasChanged = true;
                 TraceConfigChanged("General failure", "", "");
                 throw new MTBException(MTBResource.Instance.GetResString("errInitFromHW"), ErrorCode.MTBComponentNotOperational, exc);
@@ -802,10 +806,10 @@ namespace ZENLELIO.MTB.MicControl
 
             if ((mode & MTBCmdSetModes.Synchronous) == MTBCmdSetModes.Synchronous)
             {
-                exposeTime = exposeTime * 10000;
+                long exposeTicks = exposeTime * 10000L;
                 DateTime start = DateTime.UtcNow;
 
-                while (((DateTime.UtcNow - start).Ticks) < exposeTime)
+                while (((DateTime.UtcNow - start).Ticks) < exposeTicks)
                     System.Threading.Thread.Sleep(10);
 
                 SetPositionCmd((m_OpenPos == 1 ? 2 : 1), mode, timeout);
@@ -828,10 +832,10 @@ namespace ZENLELIO.MTB.MicControl
             while (IsBusy)
                 Thread.Sleep(10);
 
-            exposeTime = exposeTime * 10000;
+            long exposeTicks = exposeTime * 10000L;
             DateTime start = DateTime.UtcNow;
 
-            while (((DateTime.UtcNow - start).Ticks) < exposeTime)
+            while (((DateTime.UtcNow - start).Ticks) < exposeTicks)
                 System.Threading.Thread.Sleep(10);
 
             SetPositionCmd((m_OpenPos == 1 ? 2 : 1), mode, timeout);
