@@ -13,7 +13,7 @@ namespace ZENLELIO.MTB.Api
     public enum BusyState
     {
         Idle = 0, IDLE = 0, Free = 0, NOT_BUSY = 0, BusyNo = 0,
-        Busy = 1, COMMAND_BUSY = 1, Moving = 1, SEARCH = 1, BusyAutofocus = 1
+        Busy = 1, COMMAND_BUSY = 1, Moving = 1, SEARCH = 1
     }
 
     /// <summary>bit 0 set: synchronous; Relative: a position relative to the target</summary>

@@ -283,9 +283,10 @@ namespace ZENLELIO.MTB.MicControl
                             else
                             {
                                 object answer;
-                                m_CanPort.SendReadCan29Msg(
+                                if (!m_CanPort.SendReadCan29Msg(
                                     m_CanNodeAddress, 0x10, msg.CmdClass, msg.CmdNr,
-                                    msg.CmdSubNr, msg.Data, out answer, m_CanProcID, 60000);
+                                    msg.CmdSubNr, msg.Data, out answer, m_CanProcID, 60000))
+                                    continue;
                                 if (msg.CompletionFunc != null)
                                 {
                                     MsgParams ansMsg = new MsgParams(msg);

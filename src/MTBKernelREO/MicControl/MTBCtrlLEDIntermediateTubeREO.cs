@@ -219,7 +219,7 @@ namespace ZENLELIO.MTB.MicControl
     protected override bool SetOnOffCmd(MTBOnOff onOff, MTBCmdSetModes mode, int timeout)
     {
       this.m_SettledEvent.Reset();
-      this.m_Device.UpdateComponentIsBusy(this.m_ID, BusyState.BusyAutofocus);
+      this.m_Device.UpdateComponentIsBusy(this.m_ID, BusyState.Busy);
       this.m_TargetOnOff = onOff;
       byte[] byteData = MTBTool.ConvertCan29Data((byte)(onOff == MTBOnOff.MTBOn ? 2 : 1));
       // send command synchron -> only if result is ok command is executed

@@ -248,7 +248,8 @@ namespace ZENLELIO.MTB.MicControl
     #region MTBCtrlMicroscopeManager implementation
     public override bool InitFromHardware()
     {
-      base.InitFromHardware();
+      if (!base.InitFromHardware())
+        return false;
 
       // read the light manager mode
       m_LightManagerMode = ReadLightManagerMode();
