@@ -664,7 +664,6 @@ namespace ZENLELIO.MTB.MicControl
                             calibWatchDog.Change((timeout >= 0) ? timeout : m_SyncTimeout, -1);
                             CalibrateCmd(null);
 
-                            calibWatchDog.Change(-1, -1);
                             calibWatchDog.Dispose();
                             if (m_CalibrationIsToStop)
                                 return false;
