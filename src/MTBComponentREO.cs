@@ -256,7 +256,7 @@ namespace ZENLELIO.MTB.MicControl
                 return false;
             object rdata;
             if (!((MTBCtrlCanPortDevice)this.m_MTBCtrlComponent.Device).CanPort.SendReadCan29Msg(((MTBCtrlCanPortDevice)this.m_MTBCtrlComponent.Device).CanNodeAddress, 0x10,
-                    (short)cmdClass, (short)m_CmdNr, (short)cmdSubNr, data, out rdata,((MTBCtrlCanPortDevice)this.m_MTBCtrlComponent.Device).CanProcID,cmdTimeOut))
+                    cmdClass, m_CmdNr, cmdSubNr, data, out rdata,((MTBCtrlCanPortDevice)this.m_MTBCtrlComponent.Device).CanProcID,cmdTimeOut))
                 return false;
             readData = rdata;
             return true;

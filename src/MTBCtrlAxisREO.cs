@@ -522,7 +522,7 @@ namespace ZENLELIO.MTB.MicControl
             this.m_TargetPosition = position;
             this.OnTargetPositionChanged(position);
 
-            byte[] dataPosition = MTBTool.ConvertCan29Data(new object[1]{ (int)position});
+            byte[] dataPosition = MTBTool.ConvertCan29Data(new object[1]{ position});
 
             if (!m_BaseREOComponent.SendMsg(mode,
                                             25,    // write

@@ -86,7 +86,7 @@ namespace ZENLELIO.MTB.MicControl
                 // 2 data bytes - absolute axis position
                 short newPos = MTBTool.ConvertCan29Short(msgBytes, 0);
 
-                this.UpdatePosition((int)newPos);
+                this.UpdatePosition(newPos);
 
                 m_SettledEvent.Set();
                 UpdateSettled(m_Position);

@@ -44,7 +44,7 @@ namespace ZENLELIO.MTB.MicControl
                             if (cmdSubNr == m_ReadPositionCmd)
                             {
                                 int oldPos = (int)m_Position;
-                                int position = (int)data[0] + m_PositionOffset;
+                                int position = data[0] + m_PositionOffset;
 
                                 if (position == 0)
                                     m_Device.UpdateComponentIsBusy(m_ID, BusyState.Busy);
@@ -82,7 +82,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             byte[] tmp = new byte[1];
             tmp[0] = (byte)(targetPosition - m_PositionOffset);
-            return (byte[])tmp;
+            return tmp;
         }
 
         public override bool InitFromHardware()
@@ -124,7 +124,7 @@ namespace ZENLELIO.MTB.MicControl
                 string errDescr = string.Format(MTBResource.Instance.GetResString("errPositionNotReached"), ((byte[])parms.Data)[0]);
                 ErrorCode errCode = (ErrorCode)((int)ErrorCode.MTBComponentNotOperational + 21);
 
-                OnMTBError(errCode, errDescr.ToString());
+                OnMTBError(errCode, errDescr);
 
                 m_SettledEvent.Set();
                 m_Device.UpdateComponentIsBusy(m_ID, BusyState.Idle);
@@ -174,7 +174,7 @@ namespace ZENLELIO.MTB.MicControl
             this.OnTargetPositionChanged((short)m_TargetPosition);
 
             byte[] tData = BuildSetPositionCmd((int)m_TargetPosition);
-            if (!m_BaseREOComponent.SendMsg(mode, 0x19/*PRIO_1 | OBJECTCLASS_4*/, m_SetPositionCmd, (byte[])tData, new CompletionFuncDelegate(PositionMoveCompleted), new int[1]))
+            if (!m_BaseREOComponent.SendMsg(mode, 0x19/*PRIO_1 | OBJECTCLASS_4*/, m_SetPositionCmd, tData, new CompletionFuncDelegate(PositionMoveCompleted), new int[1]))
                 return false;
 
             if (!DoSynchronous(mode, timeout))
@@ -193,7 +193,7 @@ namespace ZENLELIO.MTB.MicControl
                 if (!m_BaseREOComponent.SendReadMsg(0x18, m_ReadPositionCmd, null, out data, 0, new int[] { -1 }))
                     return -1;
 
-                return (int)((byte[])data)[0] + m_PositionOffset;
+                return ((byte[])data)[0] + m_PositionOffset;
             }
         }
 
@@ -481,7 +481,7 @@ namespace ZENLELIO.MTB.MicControl
                         case 0x06:
                             if (cmdSubNr == m_ReadPositionCmd)
                             {
-                                int position = (int)data[0] + m_PositionOffset;
+                                int position = data[0] + m_PositionOffset;
                                 position = ObjectivePositions[position];
 
                                 if (position == 0)
@@ -589,7 +589,7 @@ namespace ZENLELIO.MTB.MicControl
                         case 0x06:
                             if (cmdSubNr == m_ReadPositionCmd)
                             {
-                                int position = (int)data[0] + m_PositionOffset;
+                                int position = data[0] + m_PositionOffset;
                                 position = ObservationModePositions[position];
 
                                 if (position == 0)
@@ -754,7 +754,7 @@ namespace ZENLELIO.MTB.MicControl
             byte[] tData = new byte[2];
             tData[0] = (byte)(targetPosition - m_PositionOffset);
             tData[1] = 0x01;	// 1: SingleSlider
-            return (byte[])tData;
+            return tData;
         }
     }
 
@@ -801,7 +801,7 @@ namespace ZENLELIO.MTB.MicControl
                 curPos = ReadPosition();
 
             if (curPos != m_OpenPos)
-                if (!SetPositionCmd((int)m_OpenPos, mode, timeout))
+                if (!SetPositionCmd(m_OpenPos, mode, timeout))
                     return false;
 
             if ((mode & MTBCmdSetModes.Synchronous) == MTBCmdSetModes.Synchronous)

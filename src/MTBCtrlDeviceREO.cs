@@ -410,7 +410,7 @@ namespace ZENLELIO.MTB.MicControl
                     if (cmdSubNr == (short)REOSubClasses.ANS)
                     {
                         // update the device's running state
-                        m_RunningState = (int)myMessage[0];
+                        m_RunningState = myMessage[0];
                     }
                     break;
                 case REOClasses.INPUT_CONTROL:

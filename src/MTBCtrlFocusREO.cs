@@ -130,7 +130,7 @@ namespace ZENLELIO.MTB.MicControl
                             (cmdSubNr == (short)INPUTSubCommands.STATE1 && m_CanID == 0x92))
                         {
                             // update new position
-                            UpdatePosition((int)myMessage[0]);
+                            UpdatePosition(myMessage[0]);
                             if (m_Position == 0)
                                 m_DeviceOnOff = MTBOnOff.OFF;
                             else
@@ -270,7 +270,7 @@ namespace ZENLELIO.MTB.MicControl
 				(short)(m_CanID == 0x91 ? INPUTSubCommands.STATE : INPUTSubCommands.STATE1), 
 				null, out data, 0, -1))
                 return -1;
-            return (int)((byte[])data)[0];
+            return ((byte[])data)[0];
         }
 
         /// <summary>

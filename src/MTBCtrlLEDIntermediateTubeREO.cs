@@ -91,7 +91,7 @@ namespace ZENLELIO.MTB.MicControl
                 {
                   string errStr = string.Format(MTBResource.Instance.GetResString("errPositionNotReached"), this.m_TargetPosition);
                   MTBExceptionCode exCode = unchecked((MTBExceptionCode)0x80041035);
-                  OnMTBError(exCode, errStr.ToString());
+                  OnMTBError(exCode, errStr);
                 }
                 else
                 {
@@ -105,7 +105,7 @@ namespace ZENLELIO.MTB.MicControl
                 {
                   string errStr = string.Format(MTBResource.Instance.GetResString("errPositionNotReached"), this.m_TargetOnOff);
                   MTBExceptionCode exCode = unchecked((MTBExceptionCode)0x80041035);
-                  OnMTBError(exCode, errStr.ToString());
+                  OnMTBError(exCode, errStr);
                 }
                 this.m_SettledEvent.Set();
                 this.m_Device.UpdateComponentIsBusy(this.m_ID, BusyState.BusyNo);
@@ -153,7 +153,7 @@ namespace ZENLELIO.MTB.MicControl
           return false;
         }
 
-        if (((MTBCtrlComponentREO)this.m_BaseREOComponent).ReadMonitoringIsOn())
+        if (this.m_BaseREOComponent.ReadMonitoringIsOn())
         {
           this.StartMonitoring("MainCtrl");
         }
@@ -262,14 +262,14 @@ namespace ZENLELIO.MTB.MicControl
       if (!base.StartMonitoring(clientID))
         return false;
 
-      if (!((MTBCtrlComponentREO)m_BaseREOComponent).StartMonitoring(clientID))
+      if (!m_BaseREOComponent.StartMonitoring(clientID))
         return false;
 
       // Fire event
       this.UpdatePosition(this.ReadPosition());
       MTBOnOff onOff = this.ReadOnOff();
       OnOnOffChanged(onOff);
-      ((MTBCtrlLamp)this).m_OnOff = onOff;
+      this.m_OnOff = onOff;
 
       return true;
     }
@@ -284,7 +284,7 @@ namespace ZENLELIO.MTB.MicControl
       if (!base.StopMonitoring(clientID))
         return false;
 
-      if (!((MTBCtrlComponentREO)m_BaseREOComponent).StopMonitoring(clientID))
+      if (!m_BaseREOComponent.StopMonitoring(clientID))
         return false;
 
       return true;

@@ -54,7 +54,7 @@ namespace ZENLELIO.MTB.MicControl
 
       if (!((IPort)((MTBCtrlCanPortDevice)m_Device).CanPort).SendMessage(
         CZCom_MessageType.CzcomMsgNormalReply, (short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress,
-        (short)0x10, (short)0x18, m_BaseREOComponent.CmdNr, 0x35, ((MTBCtrlCanPortDevice)m_Device).CanProcID, posValue))
+        0x10, 0x18, m_BaseREOComponent.CmdNr, 0x35, ((MTBCtrlCanPortDevice)m_Device).CanProcID, posValue))
         return false;
 
       return true;
@@ -78,7 +78,7 @@ namespace ZENLELIO.MTB.MicControl
 
       if (!((IPort)((MTBCtrlCanPortDevice)m_Device).CanPort).SendMessage(
         CZCom_MessageType.CzcomMsgNormalReply, (short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress,
-        (short)0x10, (short)0x18, m_BaseREOComponent.CmdNr, 0x38, ((MTBCtrlCanPortDevice)m_Device).CanProcID, filterNameIx))
+        0x10, 0x18, m_BaseREOComponent.CmdNr, 0x38, ((MTBCtrlCanPortDevice)m_Device).CanProcID, filterNameIx))
         return false;
 
       return true;
@@ -156,7 +156,7 @@ namespace ZENLELIO.MTB.MicControl
               case 53:
                 {
                   int ix = response[0];
-                  int sourcePosition = (int)response[1];
+                  int sourcePosition = response[1];
 
                   // check ready
                   if (sourcePosition >= 252 && sourcePosition <= 255)
@@ -189,7 +189,7 @@ namespace ZENLELIO.MTB.MicControl
                 break;
               case 56:
                 {
-                  int sourcePosition = (int)response[0];
+                  int sourcePosition = response[0];
 
                   // handle filter name
                   string filterName = MTBTool.ConvertCan29String(response, 1);

@@ -104,7 +104,7 @@ namespace ZENLELIO.MTB.MicControl
 					break;
 
 				case MTBCmd.CCSI.ExMtbA1Aknn.PositionAD:
-					UpdatePosition((int)MTBTool.ConvertCan29Short(msg, m_BaseREOComponent.StatusBitNr == MTBCtrlObservationZoomREO.StatusBitNr ? 0 : 2));
+					UpdatePosition(MTBTool.ConvertCan29Short(msg, m_BaseREOComponent.StatusBitNr == MTBCtrlObservationZoomREO.StatusBitNr ? 0 : 2));
 					break;
 			}
 			return;

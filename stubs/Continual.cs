@@ -13,8 +13,7 @@ namespace ZENLELIO.MTB.MicControl
         protected int m_MaxPositionADValue;
         protected int m_Speed;
         protected bool m_HasOnOff;
-        /// <summary>public: the plug-in writes it through a base-typed reference</summary>
-        public MTBOnOff m_OnOff;
+        protected MTBOnOff m_OnOff;
         protected MTBLimits m_IsOnLimit;
 
         public event Action<bool, MTBLimits> HWLimitReached;
