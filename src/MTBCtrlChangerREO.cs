@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using ZENLELIO.MTB.Api;
+using ZENLELIO.MTB.MicControl.Can29;
 using ErrorCode = ZENLELIO.MTB.Api.MTBExceptionCode;
 
 namespace ZENLELIO.MTB.MicControl
@@ -60,7 +61,7 @@ namespace ZENLELIO.MTB.MicControl
                             }
                             break;
 
-                        case 0x0A:      // running state: the status word
+                        case (short)REOSubClasses.ANS:      // running state: the status word
                             m_BaseREOComponent.ProcessStatus(data[0], true);
                             break;
 

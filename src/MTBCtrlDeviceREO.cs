@@ -335,7 +335,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             if ((mode & MTBCmdSetModes.SYNC) != MTBCmdSetModes.SYNC)
             {
-                if (cmdSubNr == 0x0C)
+                if (cmdSubNr == (short)ExtendedSubCommands.SETMONITORING)
                 {
                     // messages of type SETMONITORING have to be send directly
                     if (!m_CanPort.SendMessage(

@@ -131,7 +131,7 @@ namespace ZENLELIO.MTB.MicControl
       catch (Exception ex)
       {
         string detail = "LEDIntermediateTubeREO \"" + this.Name + "\"";
-        throw new MTBException(MTBResource.Instance.GetResString("errConfigFile"), unchecked((MTBExceptionCode)0x80041003), ex, detail);
+        throw new MTBException(MTBResource.Instance.GetResString("errConfigFile"), MTBExceptionCode.ConfigFileError, ex, detail);
       }
     }
 
@@ -163,7 +163,7 @@ namespace ZENLELIO.MTB.MicControl
         this.ConfigurationHasChanged = true;
         this.TraceConfigChanged("General failure", "", "");
 
-        throw new MTBException(MTBResource.Instance.GetResString("errInitFromHW"), unchecked((MTBExceptionCode)0x80041020), ex);
+        throw new MTBException(MTBResource.Instance.GetResString("errInitFromHW"), MTBExceptionCode.InitFromHardwareError, ex);
       }
 
       return true;

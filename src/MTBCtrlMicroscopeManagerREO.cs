@@ -280,16 +280,16 @@ namespace ZENLELIO.MTB.MicControl
       }
 
       bool base_ = false, cond_ = false;
-      if ((((int)mode) & (0x20 | 0x40)) == (0x20 | 0x40))
+      if ((mode & (MTBLightManagerModes.MTBLMBase | MTBLightManagerModes.MTBLMCondensor)) == (MTBLightManagerModes.MTBLMBase | MTBLightManagerModes.MTBLMCondensor))
       {
         base_ = true;
         cond_ = true;
       }
-      else if ((((int)mode) & 0x20) == 0x20)
+      else if ((mode & MTBLightManagerModes.MTBLMBase) == MTBLightManagerModes.MTBLMBase)
       {
         base_ = true;
       }
-      else if ((((int)mode) & 0x40) == 0x40)
+      else if ((mode & MTBLightManagerModes.MTBLMCondensor) == MTBLightManagerModes.MTBLMCondensor)
       {
         cond_ = true;
       }
