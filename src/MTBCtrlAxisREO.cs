@@ -404,9 +404,9 @@ namespace ZENLELIO.MTB.MicControl
 
             if (toCompare != null)
             {
-                MTBCtrlAxisREO condn = (MTBCtrlAxisREO)toCompare;
-                if ((m_SpeedScales300 != condn.m_SpeedScales300) ||
-                    (m_SpeedDefaultUnit300 != condn.m_SpeedDefaultUnit300))
+                MTBCtrlAxisREO axisToCompare = (MTBCtrlAxisREO)toCompare;
+                if ((m_SpeedScales300 != axisToCompare.m_SpeedScales300) ||
+                    (m_SpeedDefaultUnit300 != axisToCompare.m_SpeedDefaultUnit300))
                 {
                     this.ConfigurationHasChanged = true;
                 }
@@ -798,13 +798,13 @@ namespace ZENLELIO.MTB.MicControl
         /// <param name="position">The measurement position.</param>
         protected override bool SetMeasurementPositionCmd(int position)
         {
-            int currPositon;
+            int currPosition;
             if (!IsMonitoring)
-                currPositon = this.ReadPosition();
+                currPosition = this.ReadPosition();
             else
-                currPositon = m_Position;
+                currPosition = m_Position;
 
-            m_DeviceMeasurementOrigin = currPositon - position;
+            m_DeviceMeasurementOrigin = currPosition - position;
             m_DeviceMeasurementPosition = position;
 
             OnMeasurementOriginChanged(m_DeviceMeasurementOrigin);
@@ -834,13 +834,13 @@ namespace ZENLELIO.MTB.MicControl
         /// <param name="origin">The origin position.</param>
         protected override bool SetMeasurementOriginCmd(int origin)
         {
-            int currPositon;
+            int currPosition;
             if (!IsMonitoring)
-                currPositon = this.ReadPosition();
+                currPosition = this.ReadPosition();
             else
-                currPositon = m_Position;
+                currPosition = m_Position;
 
-            int measurePosition = currPositon - origin;
+            int measurePosition = currPosition - origin;
 
             m_DeviceMeasurementOrigin = origin;
             m_DeviceMeasurementPosition = measurePosition;

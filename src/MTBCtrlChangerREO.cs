@@ -28,9 +28,9 @@ namespace ZENLELIO.MTB.MicControl
             if (message != DBNull.Value)
                 data = (byte[])message;
 
-            bool msg = msgType == CZCANSRVLib.CZCom_MessageType.CZCom_MT_ANSWER; 
+            bool isAnswer = msgType == CZCANSRVLib.CZCom_MessageType.CZCom_MT_ANSWER; 
 
-            if (!msg || sourceAddr != ((MTBCtrlCanPortDevice)m_Device).CanNodeAddress ||
+            if (!isAnswer || sourceAddr != ((MTBCtrlCanPortDevice)m_Device).CanNodeAddress ||
                 cmdNr != m_BaseREOComponent.CmdNr)
                 return;
 
@@ -119,8 +119,8 @@ namespace ZENLELIO.MTB.MicControl
 
         public virtual void PositionMoveCompleted(MsgParams parms)
         {
-            byte[] data1 = (byte[])parms.Answer;
-            if ((data1.Length >= 1) && (data1[0] != 0))
+            byte[] answer = (byte[])parms.Answer;
+            if ((answer.Length >= 1) && (answer[0] != 0))
             {
                 string errDescr = string.Format(MTBResource.Instance.GetResString("errPositionNotReached"), ((byte[])parms.Data)[0]);
                 ErrorCode errCode = (ErrorCode)((int)ErrorCode.MTBComponentNotOperational + 21);
@@ -467,9 +467,9 @@ namespace ZENLELIO.MTB.MicControl
             if (message != DBNull.Value)
                 data = (byte[])message;
 
-            bool msg = msgType == CZCANSRVLib.CZCom_MessageType.CZCom_MT_ANSWER;
+            bool isAnswer = msgType == CZCANSRVLib.CZCom_MessageType.CZCom_MT_ANSWER;
 
-            if (!msg || sourceAddr != ((MTBCtrlCanPortDevice)m_Device).CanNodeAddress ||
+            if (!isAnswer || sourceAddr != ((MTBCtrlCanPortDevice)m_Device).CanNodeAddress ||
                 cmdNr != m_BaseREOComponent.CmdNr)
                 return;
 
@@ -575,9 +575,9 @@ namespace ZENLELIO.MTB.MicControl
             if (message != DBNull.Value)
                 data = (byte[])message;
 
-            bool msg = msgType == CZCANSRVLib.CZCom_MessageType.CZCom_MT_ANSWER;
+            bool isAnswer = msgType == CZCANSRVLib.CZCom_MessageType.CZCom_MT_ANSWER;
 
-            if (!msg || sourceAddr != ((MTBCtrlCanPortDevice)m_Device).CanNodeAddress ||
+            if (!isAnswer || sourceAddr != ((MTBCtrlCanPortDevice)m_Device).CanNodeAddress ||
                 cmdNr != m_BaseREOComponent.CmdNr)
                 return;
 
@@ -663,8 +663,8 @@ namespace ZENLELIO.MTB.MicControl
             if (message != DBNull.Value)
                 data = (byte[])message;
 
-            bool msg = msgType == CZCANSRVLib.CZCom_MessageType.CZCom_MT_ANSWER;
-            if (!msg || sourceAddr != ((MTBCtrlCanPortDevice)m_Device).CanNodeAddress ||
+            bool isAnswer = msgType == CZCANSRVLib.CZCom_MessageType.CZCom_MT_ANSWER;
+            if (!isAnswer || sourceAddr != ((MTBCtrlCanPortDevice)m_Device).CanNodeAddress ||
                 cmdNr != m_BaseREOComponent.CmdNr ||
                 PID != ((MTBCtrlCanPortDevice)m_Device).CanProcID)
                 return;

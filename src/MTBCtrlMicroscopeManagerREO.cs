@@ -356,9 +356,9 @@ namespace ZENLELIO.MTB.MicControl
 
     protected override void SetParfocalCorrectionOnOffCmd(MTBOnOff onOff)
     {
-      byte[] responseOnOff = new byte[] { (byte)(onOff == MTBOnOff.MTBOn ? 0x1 : 0x0) };
+      byte[] byteData = new byte[] { (byte)(onOff == MTBOnOff.MTBOn ? 0x1 : 0x0) };
 
-      if (!this.m_BaseREOComponent.SendMsg(MTBCmdSetModes.MTBCmdSetAsynchron, 0x19, 0x4A, responseOnOff, null, -1))
+      if (!this.m_BaseREOComponent.SendMsg(MTBCmdSetModes.MTBCmdSetAsynchron, 0x19, 0x4A, byteData, null, -1))
       {
         return;
       }

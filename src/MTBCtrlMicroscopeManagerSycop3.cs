@@ -123,12 +123,12 @@ namespace ZENLELIO.MTB.MicControl
               object[] args = MTBTool.ConvertCan29Data(data,
                 new System.Type[] { typeof(short), typeof(byte) });
               short totalState = (short)args[0];
-              byte zoomParcenter = (byte)args[1];
+              byte configIx = (byte)args[1];
               switch (totalState)
               {
                 case 0x1100: // Observation and Routine
                   MTBOnOff onOff;
-                  switch (zoomParcenter)
+                  switch (configIx)
                   {
                     case 64: // ParfocalCorrectionOnOff
                       onOff = data[4] == 0 ? MTBOnOff.Off : MTBOnOff.On;
@@ -148,9 +148,9 @@ namespace ZENLELIO.MTB.MicControl
                   }
                   break;
                 case 0x1500: // Filterwheel
-                  if ((zoomParcenter - 16) % 32 != 0)
+                  if ((configIx - 16) % 32 != 0)
                     break;
-                  short wheelPos = (short)((zoomParcenter - 16) / 32);
+                  short wheelPos = (short)((configIx - 16) / 32);
                   string wheelId = MTBTool.ConvertCan29String(data, 4);
                   System.Xml.XmlNode wheelData = base.Device.Root.Configuration.ReadXMLComponentsNode("", wheelId);
                   if (wheelData == null)
@@ -158,9 +158,9 @@ namespace ZENLELIO.MTB.MicControl
                   OnREOFilterDataChanged(wheelPos, wheelData);
                   break;
                 case 0x1400: // Objectivewheel
-                  if ((zoomParcenter - 16) % 32 != 0)
+                  if ((configIx - 16) % 32 != 0)
                     break;
-                  short objectivePos = (short)((zoomParcenter - 16) / 32);
+                  short objectivePos = (short)((configIx - 16) / 32);
                   string objectiveId = MTBTool.ConvertCan29String(data, 4);
                   System.Xml.XmlNode objectiveData = base.Device.Root.Configuration.ReadXMLComponentsNode("", objectiveId);
                   if (objectiveData == null)
